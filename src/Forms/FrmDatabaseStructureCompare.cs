@@ -33,7 +33,7 @@ namespace DatabaseStructureCompare.Forms
 
         // STD = ฐานมาตรฐาน ติดตั้งได้ทุกสาขา แนบไปพร้อมโปรแกรม
         // !! แก้ค่าด้านล่างเพื่อเปลี่ยน STD database ทั้งหมด
-        private const string STD_SERVER = "203.0.113.10";
+        private static readonly string STD_SERVER = ZallaRix.Properties.Settings.Default.StdServer;
         private const string STD_USER = "sa";
         private const string STD_PASSWORD = "<STD_PASSWORD>";
 
@@ -60,6 +60,7 @@ namespace DatabaseStructureCompare.Forms
         public FrmDatabaseStructureCompare()
         {
             InitializeComponent();
+            Text += " - " + BuildInfo.DisplayText;
             _schemaReader = new SqlSchemaReader();
             _compareService = new DatabaseCompareService();
             _scriptGenerator = new SqlScriptGenerator();

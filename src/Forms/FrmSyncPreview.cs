@@ -218,6 +218,16 @@ namespace DatabaseStructureCompare.Forms
                         }
                     }));
 
+                // ── Count skipped ──────────────────────────────────────
+                int skippedCount = 0;
+                // A skip is a failed detail whose message contains "Skipped" or "skipped";
+                // btnSave_Click repeats this test and must match it, or the saved counts differ
+                // from the on-screen ones.
+                foreach (var d in Result.Details)
+                    if (!d.Success && (d.Message?.Contains("Skipped") == true ||
+                                       d.Message?.Contains("skipped") == true))
+                        skippedCount++;
+
                 // Save history (only when applying to the target)
                 if (!previewOnly && !string.IsNullOrWhiteSpace(_targetConnectionString))
                 {
@@ -237,6 +247,7 @@ namespace DatabaseStructureCompare.Forms
                             TotalChanges = Result.TotalChanges,
                             SuccessCount = Result.SuccessCount,
                             FailureCount = Result.FailureCount,
+                            SkippedCount = skippedCount,
                             Status = Result.Status,
                             DurationMs = Result.DurationMs,
                             UsedTransaction = Result.UsedTransaction,
@@ -252,16 +263,6 @@ namespace DatabaseStructureCompare.Forms
                         AddLog("บันทึก History ล้มเหลว: " + histEx.Message);
                     }
                 }
-
-                // ── Count skipped ──────────────────────────────────────
-                int skippedCount = 0;
-                // A skip is a failed detail whose message contains "Skipped" or "skipped";
-                // btnSave_Click repeats this test and must match it, or the saved counts differ
-                // from the on-screen ones.
-                foreach (var d in Result.Details)
-                    if (!d.Success && (d.Message?.Contains("Skipped") == true ||
-                                       d.Message?.Contains("skipped") == true))
-                        skippedCount++;
 
                 // Order matters: a rollback outranks everything, and skip statuses are checked
                 // before FailureCount, so a run with skips and failures is labelled by its skip

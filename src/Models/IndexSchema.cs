@@ -18,6 +18,8 @@ namespace DatabaseStructureCompare.Models
         public bool IsDisabled { get; set; }
         public List<IndexColumnSchema> KeyColumns { get; set; }
         public List<string> IncludeColumns { get; set; }
+        /// <summary>WHERE clause of a filtered index, as sys.indexes gives it; null when unfiltered.</summary>
+        public string FilterDefinition { get; set; }
 
         public IndexSchema()
         {

@@ -94,7 +94,7 @@ namespace DatabaseStructureCompare.Services
             // download.
             return new SqlConnectionStringBuilder
             {
-                DataSource = "203.0.113.10",
+                DataSource = ZallaRix.Properties.Settings.Default.UpdateServer,
                 InitialCatalog = "BSSAPIConfig",
                 UserID = "<db-user>",
                 Password = "<db-password>",
