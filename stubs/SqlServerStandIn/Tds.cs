@@ -25,6 +25,8 @@ namespace SqlServerStandIn
         {
             _engine = engine;
             _listener = new TcpListener(IPAddress.Loopback, port);
+            // A test stops and restarts a server on the same port.
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         }
 
         public void Start()
