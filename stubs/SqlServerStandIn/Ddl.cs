@@ -297,12 +297,23 @@ namespace SqlServerStandIn
             SqlType type = DataType(alter.DataType);
             // Without NULL or NOT NULL the altered column allows nulls, as SQL Server does.
             bool nullable = alter.AlterTableAlterColumnOption != AlterTableAlterColumnOption.NotNull;
-            var dependents = table.Indexes.Where(i => i.Keys.Any(k => Names.Equal(k.Name, name)) || i.Includes.Any(c => Names.Equal(c, name))).Select(i => i.Name)
-                .Concat(table.ForeignKeys.Where(f => f.Columns.Any(c => Names.Equal(c, name))).Select(f => f.Name))
-                .Concat(Database.Tables.SelectMany(t => t.ForeignKeys).Where(f => f.Referenced == table && f.ReferencedColumns.Any(c => Names.Equal(c, name))).Select(f => f.Name))
-                .ToList();
-            bool sameType = type.ToString() == column.Type.ToString();
-            if (dependents.Count > 0 && (!sameType || nullable != column.Nullable))
+            // What SQL Server refuses to alter under an index or constraint: a primary key column
+            // at all, an indexed column unless a varchar / nvarchar / varbinary only grows, a key
+            // column of a foreign key, and the type of a column with a default.
+            bool unchanged = type.ToString() == column.Type.ToString();
+            bool grows = type.Name == column.Type.Name && (type.Name == "varchar" || type.Name == "nvarchar" || type.Name == "varbinary")
+                         && (type.Length == -1 || (column.Type.Length != -1 && type.Length >= column.Type.Length));
+            var dependents = new List<string>();
+            foreach (Index i in table.Indexes.Where(i => i.Keys.Any(k => Names.Equal(k.Name, name)) || i.Includes.Any(c => Names.Equal(c, name))))
+                if (i.PrimaryKey ? !unchanged || nullable : !unchanged && !grows)
+                    dependents.Add(i.Name);
+            if (!unchanged)
+                dependents.AddRange(table.ForeignKeys.Where(f => f.Columns.Any(c => Names.Equal(c, name)))
+                    .Concat(Database.Tables.SelectMany(t => t.ForeignKeys).Where(f => f.Referenced == table && f.ReferencedColumns.Any(c => Names.Equal(c, name))))
+                    .Select(f => f.Name));
+            if (column.Default != null && type.Name != column.Type.Name)
+                dependents.Add(column.Default.Name);
+            if (dependents.Count > 0)
             {
                 foreach (string d in dependents)
                     Print("The object '" + d + "' is dependent on column '" + name + "'.", 5074, 16);
