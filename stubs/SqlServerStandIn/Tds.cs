@@ -347,7 +347,7 @@ namespace SqlServerStandIn
                     Write(tokens, Done(doneToken, 0x11, rs.Rows.Count));
                 }
                 else if (item is Message msg)
-                    Write(tokens, Info(0xAB, msg.Number, msg.State, msg.Class, msg.Text));
+                    Write(tokens, Info(msg.Class > 10 ? (byte)0xAA : (byte)0xAB, msg.Number, msg.State, msg.Class, msg.Text));
                 else if (item is RowCount rc)
                     Write(tokens, Done(doneToken, (ushort)(rc.Counted ? 0x11 : 0x01), rc.Count));
             }
