@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using DatabaseStructureCompare.Forms;
 using Xunit;
@@ -14,43 +12,21 @@ namespace DatabaseStructureCompare.Tests
         [Fact]
         public void First_run_writes_the_embedded_config_beside_the_exe_and_restarts()
         {
-            string built = Path.GetDirectoryName(typeof(Helpers.BuildInfo).Assembly.Location);
-            string dir = Path.Combine(Path.GetTempPath(), "zallarix-start-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            foreach (string file in Directory.GetFiles(built).Where(f => !f.EndsWith(".config")))
-                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-            string exe = Path.Combine(dir, "ZallaRix.exe");
-            try
+            using (var app = new App(Path.GetDirectoryName(typeof(Helpers.BuildInfo).Assembly.Location), withConfig: false))
             {
-                using (Process first = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false }))
+                using (Process first = app.Start())
                 {
                     // The first process only writes the config, starts its successor and exits.
                     Assert.True(first.WaitForExit(60000));
                     Assert.Equal(0, first.ExitCode);
                 }
-                string config = File.ReadAllText(exe + ".config");
+                string config = File.ReadAllText(app.Exe + ".config");
                 Assert.Contains("ZallaRix.Properties.Settings", config);
                 Assert.Contains("<value>127.0.0.1,14330</value>", config);
                 // The successor carries the restart argument and waits at the PIN prompt.
-                Process successor = null;
-                for (int i = 0; i < 100 && successor == null; i++)
-                {
-                    successor = Process.GetProcesses().FirstOrDefault(p => CommandLine(p).Contains(exe + " --ralrarex-config-restored"));
-                    Thread.Sleep(100);
-                }
-                Assert.NotNull(successor);
-                successor.Kill();
+                App.WaitFor(() => app.Running(" --ralrarex-config-restored").Length > 0, 10);
+                Assert.NotEmpty(app.Running(" --ralrarex-config-restored"));
             }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
-        private static string CommandLine(Process p)
-        {
-            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' '); }
-            catch { return ""; }
         }
 
         [Fact]
