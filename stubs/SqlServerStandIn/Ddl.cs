@@ -446,7 +446,6 @@ namespace SqlServerStandIn
         private void DefineModule(TSqlStatement statement, SchemaObjectName name, string code)
         {
             string schema = name.SchemaIdentifier?.Value ?? "dbo";
-            string typeName = code == "V" ? "VIEW" : code == "P" ? "PROCEDURE" : code == "TR" ? "TRIGGER" : "FUNCTION";
             bool alter = statement.GetType().Name.StartsWith("Alter");
             bool createOrAlter = statement.GetType().Name.StartsWith("CreateOrAlter");
             Module existing = Database.AllObjects().OfType<Module>().FirstOrDefault(m => Names.Equal(m.Name, name.BaseIdentifier.Value) && Names.Equal(m.Schema, schema));
@@ -462,6 +461,12 @@ namespace SqlServerStandIn
                 ObjectId = existing?.ObjectId ?? Database.NewObjectId(), Schema = schema, Name = name.BaseIdentifier.Value,
                 Code = code, Definition = Text(statement)
             };
+            // WITH ENCRYPTION hides the text: sys.sql_modules gives NULL for it.
+            if ((statement as ViewStatementBody)?.ViewOptions.Any(o => o.OptionKind == ViewOptionKind.Encryption) == true
+                || (statement as ProcedureStatementBody)?.Options.Any(o => o.OptionKind == ProcedureOptionKind.Encryption) == true
+                || (statement as FunctionStatementBody)?.Options.Any(o => o.OptionKind == FunctionOptionKind.Encryption) == true
+                || (statement as TriggerStatementBody)?.Options.Any(o => o.OptionKind == TriggerOptionKind.Encryption) == true)
+                module.Definition = null;
             if (statement is ProcedureStatementBodyBase routine)
                 foreach (ProcedureParameter p in routine.Parameters)
                     module.Parameters.Add(new Parameter { Name = p.VariableName.Value, Type = DataType(p.DataType), Output = p.Modifier == ParameterModifier.Output });

@@ -108,6 +108,9 @@ CREATE TABLE dbo.Gemstone (
     Carat decimal(8,3) NOT NULL
 );
 GO
+CREATE PROCEDURE dbo.spJewelryPrice WITH ENCRYPTION AS
+SELECT ProductId, Price FROM dbo.Product
+GO
 
 USE PawnShop2020;
 CREATE TABLE dbo.PawnTicket (

@@ -63,6 +63,16 @@ namespace DatabaseStructureCompare.Tests
         }
 
         [Fact]
+        public void Title_shows_the_build_stamp()
+        {
+            Ui.Run(ui =>
+            {
+                using (var form = new FrmDatabaseStructureCompare())
+                    Assert.Matches(@"^RALRAREX Database Compare - เวอร์ชัน dev \(build \d{4}-\d{2}-\d{2} \d{2}:\d{2}\)$", form.Text);
+            });
+        }
+
+        [Fact]
         public void Select_all_and_deselect_all_set_every_row()
         {
             WithResult((ui, form, result) =>

@@ -165,6 +165,31 @@ namespace DatabaseStructureCompare.Tests
         }
 
         [Fact]
+        public void A_skipped_step_is_counted_on_screen_and_in_the_saved_history()
+        {
+            Ui.Run(ui =>
+            {
+                using (var form = new FrmDatabaseStructureCompare())
+                {
+                    form.Show();
+                    Ui.Find<TextBox>(form, "txtCustomerServer").Text = "127.0.0.1," + _customer.Port;
+                    Ui.Find<TextBox>(form, "txtCustomerPassword").Text = StandIns.CustomerPassword;
+                    Ui.Click(form, "btnConnectCustomer");
+                    Ui.Find<ComboBox>(form, "cboStdDatabase").Text = "JewelrySystem2020";
+                    Ui.Find<ComboBox>(form, "cboCustomerDatabase").SelectedItem = "JewelryShop_Branch1";
+                    // spJewelryPrice is encrypted in STD: its step can only be skipped for review.
+                    Select(Compare(form), "MissingColumn:Product.Category", "MissingStoredProcedure:spJewelryPrice");
+                    MigrationResult run = Apply(ui, form, true);
+
+                    Assert.Equal("SuccessWithSkips", run.Status);
+                    Assert.Contains(ui.Messages, m => m.Contains("Skipped : 1 รายการ"));
+                    string target = Target.Replace("GoldShop_Branch1", "JewelryShop_Branch1");
+                    Assert.Equal(1, new MigrationHistoryService().GetBatches(target).Single().SkippedCount);
+                }
+            });
+        }
+
+        [Fact]
         public void Executor_and_history_service_fail_whole()
         {
             // A refused login reaches the caller: Open sits outside the executor's error handling.
