@@ -35,13 +35,7 @@ namespace DatabaseStructureCompare.Tests
 
         private static string Windows(string local) => "C:" + local.Replace('/', '\\');
 
-        private void Connect(Form form)
-        {
-            form.Show();
-            Ui.Find<TextBox>(form, "txtCustomerServer").Text = "127.0.0.1," + _customer.Port;
-            Ui.Find<TextBox>(form, "txtCustomerPassword").Text = StandIns.CustomerPassword;
-            Ui.Click(form, "btnConnectCustomer");
-        }
+        private void Connect(Form form) => StandIns.Connect(form, "127.0.0.1," + _customer.Port);
 
         private static void Backup(Form form)
         {

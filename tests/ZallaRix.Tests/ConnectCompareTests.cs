@@ -14,17 +14,9 @@ namespace DatabaseStructureCompare.Tests
 
         public ConnectCompareTests(StandIns servers) => _servers = servers;
 
-        private void Connect(Form form, string server, string user, string password)
-        {
-            Ui.Find<TextBox>(form, "txtCustomerServer").Text = server;
-            Ui.Find<TextBox>(form, "txtCustomerUser").Text = user;
-            Ui.Find<TextBox>(form, "txtCustomerPassword").Text = password;
-            Ui.Click(form, "btnConnectCustomer");
-        }
-
         private void ConnectAndCompare(Form form, string std, string customer)
         {
-            Connect(form, _servers.CustomerServer, "sa", StandIns.CustomerPassword);
+            StandIns.Connect(form, _servers.CustomerServer, "sa", StandIns.CustomerPassword);
             Ui.Find<ComboBox>(form, "cboStdDatabase").Text = std;
             Ui.Find<ComboBox>(form, "cboCustomerDatabase").SelectedItem = customer;
             Ui.Click(form, "btnCompare");
@@ -68,14 +60,14 @@ namespace DatabaseStructureCompare.Tests
                 using (var form = new FrmDatabaseStructureCompare())
                 {
                     form.Show();
-                    Connect(form, " ", "sa", "x");
-                    Connect(form, _servers.CustomerServer, "", "x");
-                    Connect(form, _servers.CustomerServer, "sa", "wrong");
+                    StandIns.Connect(form, " ", "sa", "x");
+                    StandIns.Connect(form, _servers.CustomerServer, "", "x");
+                    StandIns.Connect(form, _servers.CustomerServer, "sa", "wrong");
                     Assert.Equal(new[] { "กรุณาระบุ Server", "กรุณาระบุ Username" }, ui.Messages.Take(2));
                     Assert.StartsWith("ไม่สามารถเชื่อมต่อได้:\nLogin failed for user 'sa'.", ui.Messages[2]);
                     Assert.False(Ui.Find<ComboBox>(form, "cboCustomerDatabase").Enabled);
 
-                    Connect(form, _servers.CustomerServer, "sa", StandIns.CustomerPassword);
+                    StandIns.Connect(form, _servers.CustomerServer, "sa", StandIns.CustomerPassword);
                     var databases = Ui.Find<ComboBox>(form, "cboCustomerDatabase");
                     Assert.Equal(new[] { "GoldShop_Branch1", "JewelryShop_Branch1", "PawnShop_Branch1" }, databases.Items.Cast<string>());
                     Assert.True(databases.Enabled);

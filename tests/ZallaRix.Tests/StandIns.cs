@@ -54,6 +54,16 @@ namespace DatabaseStructureCompare.Tests
             SqlConnection.ClearAllPools();
         }
 
+        /// <summary>Types the customer server's login into the main window and presses Connect.</summary>
+        public static void Connect(System.Windows.Forms.Form form, string server, string user = "sa", string password = CustomerPassword)
+        {
+            form.Show();
+            Ui.Find<System.Windows.Forms.TextBox>(form, "txtCustomerServer").Text = server;
+            Ui.Find<System.Windows.Forms.TextBox>(form, "txtCustomerUser").Text = user;
+            Ui.Find<System.Windows.Forms.TextBox>(form, "txtCustomerPassword").Text = password;
+            Ui.Click(form, "btnConnectCustomer");
+        }
+
         public string Customer(string database) => new SqlConnectionStringBuilder
         {
             DataSource = CustomerServer, InitialCatalog = database, UserID = "sa", Password = CustomerPassword, ConnectTimeout = 10

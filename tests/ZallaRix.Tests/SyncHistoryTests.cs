@@ -32,10 +32,7 @@ namespace DatabaseStructureCompare.Tests
 
         private CompareResult Open(Form form)
         {
-            form.Show();
-            Ui.Find<TextBox>(form, "txtCustomerServer").Text = "127.0.0.1," + _customer.Port;
-            Ui.Find<TextBox>(form, "txtCustomerPassword").Text = StandIns.CustomerPassword;
-            Ui.Click(form, "btnConnectCustomer");
+            StandIns.Connect(form, "127.0.0.1," + _customer.Port);
             return Compare(form);
         }
 
@@ -171,10 +168,7 @@ namespace DatabaseStructureCompare.Tests
             {
                 using (var form = new FrmDatabaseStructureCompare())
                 {
-                    form.Show();
-                    Ui.Find<TextBox>(form, "txtCustomerServer").Text = "127.0.0.1," + _customer.Port;
-                    Ui.Find<TextBox>(form, "txtCustomerPassword").Text = StandIns.CustomerPassword;
-                    Ui.Click(form, "btnConnectCustomer");
+                    StandIns.Connect(form, "127.0.0.1," + _customer.Port);
                     Ui.Find<ComboBox>(form, "cboStdDatabase").Text = "JewelrySystem2020";
                     Ui.Find<ComboBox>(form, "cboCustomerDatabase").SelectedItem = "JewelryShop_Branch1";
                     // spJewelryPrice is encrypted in STD: its step can only be skipped for review.
