@@ -16,8 +16,6 @@ namespace SqlServerStandIn
             return i < 0 ? null : (object)i;
         }
 
-        public static string SchemaName(int id) => id > 0 && id < Schemas.Length ? Schemas[id] : null;
-
         /// <summary>Splits "[db].[dbo].[Name]" into its parts without brackets or quotes.</summary>
         public static string[] SplitName(string name)
         {
@@ -92,7 +90,6 @@ namespace SqlServerStandIn
                     return r;
                 }
                 case "sys.objects":
-                case "sys.all_objects":
                 case "sys.tables":
                 case "sys.views":
                 case "sys.procedures":
@@ -232,13 +229,6 @@ namespace SqlServerStandIn
                             Parameter p = m.Parameters[i];
                             r.Add(m.ObjectId, p.Name, i + 1, p.Type.TypeId, p.Type.TypeId, p.Type.MaxLengthBytes, p.Type.SysPrecision, p.Type.SysScale, p.Output);
                         }
-                    return r;
-                }
-                case "information_schema.tables":
-                {
-                    var r = new Relation(name, "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "TABLE_TYPE");
-                    foreach (SchemaObject o in db.Objects.Where(o => o.TypeCode == "U" || o.TypeCode == "V"))
-                        r.Add(db.Name, o.Schema, o.Name, o.TypeCode == "U" ? "BASE TABLE" : "VIEW");
                     return r;
                 }
                 case "information_schema.columns":

@@ -1,5 +1,6 @@
-// Stand-in for SQL Server (see README): CREATE / ALTER / DROP of tables, constraints, indexes,
-// views, procedures, functions and triggers, with the errors SQL Server raises for them; the
+// Stand-in for SQL Server (see README): CREATE / ALTER of tables, constraints and indexes, and
+// CREATE / DROP of views, procedures, functions and triggers, with the errors SQL Server raises
+// for them; the
 // extended procedures and BACKUP DATABASE the program calls, over this machine's folders.
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,6 @@ namespace SqlServerStandIn
                 case AlterTableAlterColumnStatement alter: AlterColumn(alter); break;
                 case AlterTableDropTableElementStatement drop: AlterTableDrop(drop); break;
                 case CreateIndexStatement index: CreateIndex(index); break;
-                case DropIndexStatement dropIndex: DropIndex(dropIndex); break;
                 case DropObjectsStatement dropObjects: DropObjects(dropObjects); break;
                 case ViewStatementBody view: DefineModule(view, view.SchemaObjectName, "V"); break;
                 case ProcedureStatementBody proc: DefineModule(proc, proc.ProcedureReference.Name, "P"); break;
@@ -338,11 +338,6 @@ namespace SqlServerStandIn
             foreach (AlterTableDropTableElement element in drop.AlterTableDropTableElements)
             {
                 string name = element.Name.Value;
-                if (element.TableElementType == TableElementType.Column)
-                {
-                    DropColumn(table, name);
-                    continue;
-                }
                 if (element.TableElementType != TableElementType.Constraint && element.TableElementType != TableElementType.NotSpecified)
                     throw Unsupported(element);
                 Index key = table.Indexes.FirstOrDefault(i => i.Constraint != null && Names.Equal(i.Name, name));
@@ -369,26 +364,6 @@ namespace SqlServerStandIn
                     throw new SqlError(3727, "Could not drop constraint. See previous errors.");
                 }
             }
-        }
-
-        private void DropColumn(Table table, string name)
-        {
-            int index = table.ColumnIndex(name);
-            if (index < 0)
-                throw new SqlError(4924, "ALTER TABLE DROP COLUMN failed because column '" + name + "' does not exist in table '" + table.Name + "'.");
-            var dependents = table.Indexes.Where(i => i.Keys.Any(k => Names.Equal(k.Name, name)) || i.Includes.Any(c => Names.Equal(c, name))).Select(i => i.Name)
-                .Concat(table.ForeignKeys.Where(f => f.Columns.Any(c => Names.Equal(c, name))).Select(f => f.Name))
-                .Concat(table.Checks.Where(c => Names.Equal(c.Column, name)).Select(c => c.Name))
-                .Concat(table.Columns[index].Default == null ? new string[0] : new[] { table.Columns[index].Default.Name }).ToList();
-            if (dependents.Count > 0)
-            {
-                foreach (string d in dependents)
-                    Print("The object '" + d + "' is dependent on column '" + name + "'.", 5074, 16);
-                throw new SqlError(4922, "ALTER TABLE DROP COLUMN " + name + " failed because one or more objects access this column.");
-            }
-            table.Columns.RemoveAt(index);
-            for (int i = 0; i < table.Rows.Count; i++)
-                table.Rows[i] = table.Rows[i].Where((v, k) => k != index).ToArray();
         }
 
         // ── Indexes ─────────────────────────────────────────────────────────
@@ -422,23 +397,6 @@ namespace SqlServerStandIn
                 index.UniqueConstraint = existing.UniqueConstraint;
             }
             AddIndex(table, index, existing != null);
-        }
-
-        private void DropIndex(DropIndexStatement drop)
-        {
-            foreach (DropIndexClause clause in drop.DropIndexClauses.OfType<DropIndexClause>())
-            {
-                Table table = GetTable(clause.Object);
-                Index index = table.Indexes.FirstOrDefault(i => Names.Equal(i.Name, clause.Index.Value));
-                if (index == null)
-                {
-                    if (drop.IsIfExists) continue;
-                    throw new SqlError(3701, "Cannot drop the index '" + table.Schema + "." + table.Name + "." + clause.Index.Value + "', because it does not exist or you do not have permission.", 11);
-                }
-                if (index.Constraint != null)
-                    throw new SqlError(3723, "An explicit DROP INDEX is not allowed on index '" + table.Schema + "." + table.Name + "." + index.Name + "'. It is being used for " + (index.PrimaryKey ? "PRIMARY KEY" : "UNIQUE KEY") + " constraint enforcement.");
-                table.Indexes.Remove(index);
-            }
         }
 
         // ── Views, procedures, functions, triggers ──────────────────────────
@@ -513,7 +471,6 @@ namespace SqlServerStandIn
                 case DropProcedureStatement _: code = "P"; typeName = "procedure"; break;
                 case DropFunctionStatement _: code = "F*"; typeName = "function"; break;
                 case DropTriggerStatement _: code = "TR"; typeName = "trigger"; break;
-                case DropTableStatement _: code = "U"; typeName = "table"; break;
                 default: throw Unsupported(drop);
             }
             foreach (SchemaObjectName name in drop.Objects)
@@ -525,12 +482,6 @@ namespace SqlServerStandIn
                 {
                     if (drop.IsIfExists) continue;
                     throw new SqlError(3701, "Cannot drop the " + typeName + " '" + Text(name) + "', because it does not exist or you do not have permission.", 11);
-                }
-                if (o is Table t)
-                {
-                    ForeignKey referencing = Database.Tables.Where(x => x != t).SelectMany(x => x.ForeignKeys).FirstOrDefault(f => f.Referenced == t);
-                    if (referencing != null)
-                        throw new SqlError(3726, "Could not drop object '" + Text(name) + "' because it is referenced by a FOREIGN KEY constraint.");
                 }
                 if (o is Module m && m.Parent != null)
                     m.Parent.Triggers.Remove(m);

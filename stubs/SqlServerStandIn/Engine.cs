@@ -147,7 +147,6 @@ namespace SqlServerStandIn
         private readonly Output _output;
         private readonly Dictionary<string, object> _variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, SqlType> _variableTypes = new Dictionary<string, SqlType>(StringComparer.OrdinalIgnoreCase);
-        private int _rowCount;
 
         public Executor(Engine engine, Session session, string sql, Output output, Dictionary<string, object> parameters)
         {
@@ -191,7 +190,6 @@ namespace SqlServerStandIn
 
         private void Done(long count)
         {
-            _rowCount = (int)count;
             _output.Items.Add(new RowCount { Count = count, Counted = !_session.NoCount });
         }
 
@@ -209,10 +207,7 @@ namespace SqlServerStandIn
                         throw Unsupported(query);
                     ResultSet rs = Select(spec, null);
                     if (rs != null)
-                    {
                         _output.Items.Add(rs);
-                        _rowCount = rs.Rows.Count;
-                    }
                     break;
                 }
                 case IfStatement ifs:

@@ -226,8 +226,6 @@ namespace SqlServerStandIn
         public List<string> Events = new List<string>();
         public bool InsteadOf;
         public bool Disabled;
-        /// <summary>View only: the names of its columns.</summary>
-        public List<string> ViewColumns = new List<string>();
     }
 
     [Serializable]

@@ -237,8 +237,6 @@ namespace SqlServerStandIn
                 int top = Convert.ToInt32(Values.ToNumber(Eval(q.TopRowFilter.Expression, outer)));
                 projected = projected.Take(top).ToList();
             }
-            if (q.UniqueRowFilter == UniqueRowFilter.Distinct)
-                projected = projected.GroupBy(p => string.Join("\u0001", p.Value.Select(Values.ToText))).Select(g => g.First()).ToList();
 
             foreach (var p in projected)
                 result.Rows.Add(p.Value);
@@ -403,25 +401,17 @@ namespace SqlServerStandIn
 
         private static bool IsAggregate(ScalarExpression e)
         {
-            return e is FunctionCall f && (Names.Equal(f.FunctionName.Value, "COUNT") || Names.Equal(f.FunctionName.Value, "MAX") || Names.Equal(f.FunctionName.Value, "MIN") || Names.Equal(f.FunctionName.Value, "SUM"));
+            return e is FunctionCall f && Names.Equal(f.FunctionName.Value, "COUNT");
         }
 
         private List<Env> _aggregateRows;
 
         private object Aggregate(FunctionCall f)
         {
-            string name = f.FunctionName.Value.ToUpperInvariant();
             var rows = _aggregateRows ?? throw new SqlError(147, "An aggregate may not appear here.");
             ScalarExpression arg = f.Parameters.FirstOrDefault();
             bool star = arg is ColumnReferenceExpression c && c.ColumnType == ColumnType.Wildcard;
-            var values = rows.Select(r => star ? 1 : Eval(arg, r)).Where(v => v != null).ToList();
-            switch (name)
-            {
-                case "COUNT": return values.Count;
-                case "MAX": return values.Count == 0 ? null : values.OrderByDescending(v => v, Comparer<object>.Create((a, b) => Values.Compare(a, b) ?? 0)).First();
-                case "MIN": return values.Count == 0 ? null : values.OrderBy(v => v, Comparer<object>.Create((a, b) => Values.Compare(a, b) ?? 0)).First();
-                default: return values.Count == 0 ? null : (object)values.Sum(Values.ToNumber);
-            }
+            return rows.Count(r => star || Eval(arg, r) != null);
         }
 
         // ── Expressions ─────────────────────────────────────────────────────
@@ -471,14 +461,6 @@ namespace SqlServerStandIn
                     if (v == null) return null;
                     return found != inPredicate.NotDefined;
                 }
-                case LikePredicate like:
-                {
-                    string v = Values.ToText(Eval(like.FirstExpression, row));
-                    string pattern = Values.ToText(Eval(like.SecondExpression, row));
-                    if (v == null || pattern == null) return null;
-                    string regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$";
-                    return System.Text.RegularExpressions.Regex.IsMatch(v, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline) != like.NotDefined;
-                }
                 default:
                     throw Unsupported(e);
             }
@@ -527,8 +509,6 @@ namespace SqlServerStandIn
                 }
                 case BinaryExpression bin: return Arithmetic(bin, row);
                 case FunctionCall f: return Function(f, row);
-                case CastCall cast: return Values.ConvertTo(Eval(cast.Parameter, row), DataType(cast.DataType));
-                case ConvertCall convert: return Values.ConvertTo(Eval(convert.Parameter, row), DataType(convert.DataType));
                 case ScalarSubquery sub:
                 {
                     ResultSet rs = Subquery(sub.QueryExpression, row);
@@ -536,11 +516,6 @@ namespace SqlServerStandIn
                         throw new SqlError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.");
                     return rs.Rows.Count == 0 ? null : rs.Rows[0][0];
                 }
-                case SearchedCaseExpression cs:
-                    foreach (SearchedWhenClause when in cs.WhenClauses)
-                        if (Test(when.WhenExpression, row) == true)
-                            return Eval(when.ThenExpression, row);
-                    return cs.ElseExpression == null ? null : Eval(cs.ElseExpression, row);
                 default:
                     throw Unsupported(e);
             }
@@ -583,12 +558,8 @@ namespace SqlServerStandIn
             {
                 case "DB_NAME":
                     return f.Parameters.Count == 0 ? Database.Name : _engine.State.Databases.FirstOrDefault(d => d.Id == Convert.ToInt32(Arg(0)))?.Name;
-                case "DB_ID":
-                    return f.Parameters.Count == 0 ? Database.Id : _engine.State.GetDatabase(Values.ToText(Arg(0)))?.Id;
                 case "SCHEMA_ID":
                     return Catalog.SchemaId(Values.ToText(Arg(0)) ?? "dbo");
-                case "SCHEMA_NAME":
-                    return Catalog.SchemaName(f.Parameters.Count == 0 ? 1 : Convert.ToInt32(Arg(0)));
                 case "OBJECT_ID":
                     return ObjectId(Values.ToText(Arg(0)), Values.ToText(Arg(1)));
                 case "OBJECT_NAME":
@@ -597,22 +568,7 @@ namespace SqlServerStandIn
                     return id == null ? null : Database.AllObjects().FirstOrDefault(o => o.ObjectId == Convert.ToInt32(id))?.Name;
                 }
                 case "GETDATE": case "SYSDATETIME": case "CURRENT_TIMESTAMP": return DateTime.Now;
-                case "ISNULL": case "COALESCE":
-                    return f.Parameters.Select(p => Eval(p, row)).FirstOrDefault(v => v != null);
                 case "LEN": { string s = Values.ToText(Arg(0)); return s?.TrimEnd().Length; }
-                case "UPPER": return Values.ToText(Arg(0))?.ToUpperInvariant();
-                case "LOWER": return Values.ToText(Arg(0))?.ToLowerInvariant();
-                case "LTRIM": return Values.ToText(Arg(0))?.TrimStart();
-                case "RTRIM": return Values.ToText(Arg(0))?.TrimEnd();
-                case "NEWID": return Guid.NewGuid().ToString().ToUpperInvariant();
-                case "SERVERPROPERTY":
-                    switch ((Values.ToText(Arg(0)) ?? "").ToUpperInvariant())
-                    {
-                        case "PRODUCTVERSION": return "16.0.1000.6";
-                        case "SERVERNAME": case "MACHINENAME": return _engine.State.ServerName;
-                        case "EDITION": return "Stand-in Edition";
-                        default: return null;
-                    }
                 default:
                     throw new SqlError(195, "'" + f.FunctionName.Value + "' is not a recognized built-in function name.", 15);
             }
@@ -624,10 +580,6 @@ namespace SqlServerStandIn
             {
                 case "@@SERVERNAME": return _engine.State.ServerName;
                 case "@@VERSION": return "Microsoft SQL Server 2022 (stand-in) - 16.0.1000.6 (X64)";
-                case "@@SPID": return 51;
-                case "@@ROWCOUNT": return _rowCount;
-                case "@@TRANCOUNT": return _session.InTransaction ? 1 : 0;
-                case "@@ERROR": return 0;
                 default: throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15);
             }
         }

@@ -328,7 +328,6 @@ namespace SqlServerStandIn
         {
             var output = new Output();
             SqlError failure = null;
-            bool inTransaction = _session.InTransaction;
             try
             {
                 _session.Execute(sql, parameters, output);
@@ -352,15 +351,7 @@ namespace SqlServerStandIn
                     Write(tokens, Done(doneToken, (ushort)(rc.Counted ? 0x11 : 0x01), rc.Count));
             }
             if (failure != null)
-            {
                 Write(tokens, Info(0xAA, failure.Number, failure.State, failure.Class, failure.Message));
-                // A failed batch rolls back a transaction begun inside it, as SQL Server's
-                // XACT_ABORT does for errors of this class.
-                if (inTransaction != _session.InTransaction && _session.InTransaction)
-                    _session.Rollback();
-            }
-            if (inTransaction != _session.InTransaction && !_session.InTransaction)
-                Write(tokens, EnvChange(10, new byte[0], BitConverter.GetBytes((long)_session.TransactionId)));
             if (rpc)
             {
                 Write(tokens, Token(0x79, BitConverter.GetBytes(failure == null ? 0 : 1), false));
@@ -609,23 +600,17 @@ namespace SqlServerStandIn
                         int len = Byte();
                         if (len == 0) return null;
                         byte[] b = Bytes(len);
-                        if (len == 4)
-                            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2));
                         return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(BitConverter.ToUInt32(b, 4) / 0.3);
                     }
                     case 0xE7: // NVARCHAR
-                    case 0xEF: // NCHAR
-                    case 0xA7: // VARCHAR
-                    case 0xAF: // CHAR
                     {
                         int max = UShort();
                         Bytes(5);
                         byte[] b = max == 0xFFFF ? Plp() : ShortValue();
                         if (b == null) return null;
-                        return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(b) : Encoding.GetEncoding(1252).GetString(b);
+                        return Encoding.Unicode.GetString(b);
                     }
                     case 0xA5: // BIGVARBINARY
-                    case 0xAD: // BIGBINARY
                     {
                         int max = UShort();
                         return max == 0xFFFF ? Plp() : ShortValue();
