@@ -122,7 +122,7 @@ namespace DatabaseStructureCompare.Models
 
         public override string ToString()
         {
-            return $"{ConstraintName}: [{SchemaName}].[{TableName}] ({GetColumnList()}) ? [{ReferencedSchemaName}].[{ReferencedTableName}] ({GetReferencedColumnList()})";
+            return $"{ConstraintName}: [{SchemaName}].[{TableName}] ({GetColumnList()}) → [{ReferencedSchemaName}].[{ReferencedTableName}] ({GetReferencedColumnList()})";
         }
     }
 }

@@ -25,6 +25,8 @@ namespace DatabaseStructureCompare.Tests
 
         public Process Start()
         {
+            // The copy connects to the display and may leave it again before the test host does.
+            Ui.OpenDisplay();
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\"") { UseShellExecute = false, WorkingDirectory = Folder };
             psi.EnvironmentVariables["TMPDIR"] = Temp;
             return Process.Start(psi);

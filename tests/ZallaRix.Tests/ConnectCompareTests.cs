@@ -49,6 +49,8 @@ namespace DatabaseStructureCompare.Tests
             finally
             {
                 try { _servers.StartStd(); } catch (System.Net.Sockets.SocketException) { }
+                // Whatever failed above, the tests after this one meet a fresh pool too.
+                System.Data.SqlClient.SqlConnection.ClearAllPools();
             }
         }
 
@@ -89,6 +91,8 @@ namespace DatabaseStructureCompare.Tests
                     Assert.Empty(ui.Messages);
                     Assert.Equal(39, Ui.Find<DataGridView>(form, "dgvDifferences").Rows.Count);
                     Assert.Equal(35, result.Differences.Select(d => d.DifferenceType).Distinct().Count());
+                    Assert.Equal("FK_SaleDetail_SaleHeader: [dbo].[SaleDetail] ([SaleId]) → [dbo].[SaleHeader] ([SaleId])",
+                                 result.Differences.Single(d => d.DifferenceType == DifferenceType.MissingForeignKey).SourceDefinition);
                     string summary = Ui.Find<TextBox>(form, "txtSummary").Text;
                     Assert.Contains("STD Database     : GoldSystem2020 on STDSRV", summary);
                     Assert.Contains("Customer Database: GoldShop_Branch1 on BRANCH1", summary);

@@ -11,8 +11,11 @@ namespace DatabaseStructureCompare.Tests
 {
     /// <summary>
     /// The main window's jobs on a result DatabaseCompareService built from two schemas, clicked
-    /// through the buttons the form wires up. The form is created directly, behind the PIN.
+    /// through the buttons the form wires up. The form is created directly, behind the PIN. Its
+    /// constructor tests the STD connection, so these run while the STD stand-in is up: a failed
+    /// open would make SqlClient fail the same connection string for the tests after them.
     /// </summary>
+    [Collection("SQL Server stand-ins")]
     public class MainFormTests
     {
         private static void WithResult(Action<Ui, FrmDatabaseStructureCompare, CompareResult> body)

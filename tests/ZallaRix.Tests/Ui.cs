@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -29,53 +30,94 @@ namespace DatabaseStructureCompare.Tests
 
         private bool _handling;
 
+        /// <summary>How long a body may run before the dialogs it waits on are cancelled.</summary>
+        private static readonly TimeSpan BodyTime = TimeSpan.FromMinutes(2);
+
         // Mono's WindowsFormsSynchronizationContext posts through one control bound to the first
-        // thread that used it, so every body runs on the same long-lived STA thread.
+        // thread that used it, so every body runs on the same long-lived STA thread. Creating the
+        // context opens the display; when that fails, every body fails at once with the cause.
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
         private static readonly Lazy<Thread> UiThread = new Lazy<Thread>(() =>
         {
+            // Mono's X11 driver connects, disconnects and connects again as it starts. Xvfb resets
+            // itself whenever its last client leaves, and a connection opened during the reset
+            // fails, so the test host first opens a connection of its own and keeps it.
+            XOpenDisplay(IntPtr.Zero);
+            Exception broken = null;
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
+                catch (Exception ex) { broken = ex; return; }
+                finally { ready.Set(); }
                 foreach (Action work in Work.GetConsumingEnumerable())
                     work();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
+            ready.Wait();
+            if (broken != null)
+                throw new InvalidOperationException("The UI thread could not open the display", broken);
             return thread;
         });
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        /// <summary>
+        /// Opens the test host's connections to the display, to be held until the run ends. Opened
+        /// before any copy of the program connects, they keep that copy's own start from leaving
+        /// the display without clients and so resetting it.
+        /// </summary>
+        public static void OpenDisplay() => _ = UiThread.Value;
 
         public static void Run(Action<Ui> body)
         {
             Exception failure = null;
+            bool overran = false;
             var done = new ManualResetEventSlim();
             Work.Add(() =>
             {
-                var ui = new Ui();
-                var timer = new System.Windows.Forms.Timer { Interval = 50 };
-                timer.Tick += (s, e) => ui.AnswerDialogs();
-                timer.Start();
-                try { body(ui); }
+                System.Windows.Forms.Timer timer = null;
+                try
+                {
+                    var ui = new Ui();
+                    DateTime end = DateTime.Now + BodyTime;
+                    timer = new System.Windows.Forms.Timer { Interval = 50 };
+                    // Past its time a body's dialogs are cancelled rather than answered, so that a
+                    // body waiting on one runs out and fails, and the UI tests after it still run.
+                    timer.Tick += (s, e) => ui.AnswerDialogs(overran |= DateTime.Now > end);
+                    timer.Start();
+                    body(ui);
+                }
                 catch (Exception ex) { failure = ex; }
                 finally
                 {
-                    timer.Dispose();
+                    timer?.Dispose();
                     done.Set();
                 }
             });
-            _ = UiThread.Value;
-            if (!done.Wait(TimeSpan.FromMinutes(3)))
+            OpenDisplay();
+            // A body queued behind another may wait out that one's time as well.
+            if (!done.Wait(BodyTime + BodyTime))
                 throw new TimeoutException("UI body did not finish");
+            if (overran)
+                throw new TimeoutException("UI body ran past " + BodyTime + " and its dialogs were cancelled", failure);
             if (failure != null)
                 throw new Exception("UI body failed: " + failure.Message, failure);
         }
 
-        private void AnswerDialogs()
+        private void AnswerDialogs(bool cancel)
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (!form.Modal || form.IsDisposed)
                     continue;
+                if (cancel)
+                {
+                    form.DialogResult = DialogResult.Cancel;
+                    continue;
+                }
                 string type = form.GetType().Name;
                 if (type == "MessageBoxForm")
                 {
