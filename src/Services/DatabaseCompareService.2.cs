@@ -106,6 +106,9 @@ namespace DatabaseStructureCompare.Services
                 {
                     // Determine risk: nullable columns are safe, NOT NULL without default needs care
                     RiskLevel risk = stdCol.IsNullable ? RiskLevel.Low : RiskLevel.Medium;
+                    // Existing rows take the default; NOT NULL without one would fail on a populated
+                    // table, so such a column is added as NULL.
+                    bool hasDefault = !string.IsNullOrWhiteSpace(stdCol.DefaultValue);
 
                     result.Differences.Add(new CompareDifference
                     {
@@ -115,11 +118,12 @@ namespace DatabaseStructureCompare.Services
                         ColumnName = stdCol.ColumnName,
                         SourceDefinition = stdCol.ToString(),
                         TargetDefinition = "Does not exist",
-                        RecommendedAction = $"ALTER TABLE {sourceTable.GetFullName()} ADD [{stdCol.ColumnName}] {stdCol.GetFullTypeDefinition()} {(stdCol.IsNullable ? "NULL" : "NOT NULL")}",
+                        RecommendedAction = $"ALTER TABLE {sourceTable.GetFullName()} ADD [{stdCol.ColumnName}] {stdCol.GetFullTypeDefinition()} {(stdCol.IsNullable || !hasDefault ? "NULL" : "NOT NULL")}{(hasDefault ? " DEFAULT " + stdCol.DefaultValue : "")}",
                         IsSelected = true,
                         Notes = stdCol.IsNullable
                             ? "Safe to add nullable column"
-                            : "Adding NOT NULL column may require default value"
+                            : hasDefault ? "NOT NULL with DEFAULT - existing rows get the default value"
+                            : "STD column is NOT NULL without a default; added as NULL - populate the data, then ALTER it to NOT NULL"
                     });
                 }
                 else
@@ -156,6 +160,8 @@ namespace DatabaseStructureCompare.Services
         /// </summary>
         private void CompareColumnProperties(TableSchema table, ColumnSchema sc, ColumnSchema tc, CompareResult result)
         {
+            // ALTER COLUMN without NULL or NOT NULL makes the column nullable, so every statement
+            // below restates the customer column's nullability; a change of it has its own entry.
             // Type change
             if (!sc.DataType.Equals(tc.DataType, StringComparison.OrdinalIgnoreCase))
             {
@@ -167,7 +173,7 @@ namespace DatabaseStructureCompare.Services
                     ColumnName = sc.ColumnName,
                     SourceDefinition = sc.DataType,
                     TargetDefinition = tc.DataType,
-                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}",
+                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}",
                     IsSelected = false,
                     Notes = "Data type change requires careful review and data migration"
                 });
@@ -190,7 +196,7 @@ namespace DatabaseStructureCompare.Services
                     ColumnName = sc.ColumnName,
                     SourceDefinition = $"{sc.DataType}({(sourceIsMax ? "MAX" : sc.MaxLength.Value.ToString())})",
                     TargetDefinition = $"{tc.DataType}({(targetIsMax ? "MAX" : tc.MaxLength.Value.ToString())})",
-                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}",
+                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}",
                     IsSelected = canExpand,
                     Notes = canExpand
                         ? "Safe to expand to MAX or increase length"
@@ -201,7 +207,9 @@ namespace DatabaseStructureCompare.Services
             // Precision check
             if (sc.Precision != null && tc.Precision != null && sc.Precision != tc.Precision)
             {
-                bool canExpand = sc.Precision.Value > tc.Precision.Value;
+                // A widening must also keep the digits before the decimal point.
+                bool canExpand = sc.Precision.Value > tc.Precision.Value &&
+                                 sc.Precision.Value - (sc.Scale ?? 0) >= tc.Precision.Value - (tc.Scale ?? 0);
                 result.Differences.Add(new CompareDifference
                 {
                     DifferenceType = DifferenceType.DifferentPrecision,
@@ -211,7 +219,7 @@ namespace DatabaseStructureCompare.Services
                     SourceDefinition = $"{sc.DataType}({sc.Precision.Value},{sc.Scale ?? 0})",
                     TargetDefinition = $"{tc.DataType}({tc.Precision.Value},{tc.Scale ?? 0})",
                     RecommendedAction = canExpand
-                        ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}"
+                        ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
                         : $"Review manually — decreasing precision may cause data loss",
                     IsSelected = canExpand,
                     Notes = canExpand
@@ -223,7 +231,10 @@ namespace DatabaseStructureCompare.Services
             // Scale check
             if (sc.Scale != null && tc.Scale != null && sc.Scale != tc.Scale)
             {
-                bool canExpand = sc.Scale.Value > tc.Scale.Value;
+                // A larger scale is safe only when precision grows with it, keeping the digits
+                // before the decimal point.
+                bool canExpand = sc.Scale.Value > tc.Scale.Value &&
+                                 (sc.Precision ?? 0) - sc.Scale.Value >= (tc.Precision ?? 0) - tc.Scale.Value;
                 result.Differences.Add(new CompareDifference
                 {
                     DifferenceType = DifferenceType.DifferentScale,
@@ -233,7 +244,7 @@ namespace DatabaseStructureCompare.Services
                     SourceDefinition = $"Scale: {sc.Scale.Value}",
                     TargetDefinition = $"Scale: {tc.Scale.Value}",
                     RecommendedAction = canExpand
-                        ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}"
+                        ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
                         : $"Review manually - decreasing scale may cause data loss",
                     IsSelected = canExpand,
                     Notes = canExpand

@@ -208,6 +208,8 @@ namespace DatabaseStructureCompare.Services
 
         private void CompareColumnProperties(TableSchema table, ColumnSchema sc, ColumnSchema tc, CompareResult result)
         {
+            // ALTER COLUMN without NULL or NOT NULL makes the column nullable, so every statement
+            // below restates the customer column's nullability; a change of it has its own entry.
             // Data type comparison
             if (!sc.DataType.Equals(tc.DataType, StringComparison.OrdinalIgnoreCase))
             {
@@ -219,7 +221,7 @@ namespace DatabaseStructureCompare.Services
                     ColumnName = sc.ColumnName,
                     SourceDefinition = sc.DataType,
                     TargetDefinition = tc.DataType,
-                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}",
+                    RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}",
                     IsSelected = false,
                     Notes = "Data type change requires careful review and data migration"
                 });
@@ -253,7 +255,7 @@ namespace DatabaseStructureCompare.Services
                         ColumnName = sc.ColumnName,
                         SourceDefinition = $"{sc.DataType}({(sourceIsMax ? "MAX" : sc.MaxLength.Value.ToString())})",
                         TargetDefinition = $"{tc.DataType}({(targetIsMax ? "MAX" : tc.MaxLength.Value.ToString())})",
-                        RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}",
+                        RecommendedAction = $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}",
                         IsSelected = isExpansion,
                         Notes = isExpansion ? "Safe to expand to MAX or increase length" : "Decreasing length may truncate data - verify no data exceeds new limit first"
                     });
@@ -265,8 +267,10 @@ namespace DatabaseStructureCompare.Services
                     // A larger STD precision is a widening. For example, STD 18 against customer
                     // 10 is Low, preselected and gets an ALTER. STD 10 against customer 18 is High
                     // and gets no statement at all. When precision and scale both grow, two
-                    // entries are added and both carry the same ALTER COLUMN statement.
-                    bool isExpansion = sc.Precision.Value > tc.Precision.Value;
+                    // entries are added and both carry the same ALTER COLUMN statement. A widening
+                    // must also keep the digits before the decimal point, or existing values overflow.
+                    bool isExpansion = sc.Precision.Value > tc.Precision.Value &&
+                                       sc.Precision.Value - (sc.Scale ?? 0) >= tc.Precision.Value - (tc.Scale ?? 0);
                     result.Differences.Add(new CompareDifference
                     {
                         DifferenceType = DifferenceType.DifferentPrecision,
@@ -276,7 +280,7 @@ namespace DatabaseStructureCompare.Services
                         SourceDefinition = $"{sc.DataType}({sc.Precision.Value},{sc.Scale ?? 0})",
                         TargetDefinition = $"{tc.DataType}({tc.Precision.Value},{tc.Scale ?? 0})",
                         RecommendedAction = isExpansion
-                            ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}"
+                            ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
                             : "Review manually — decreasing precision may cause data loss",
                         IsSelected = isExpansion,
                         Notes = isExpansion ? "Safe to increase precision" : "Decreasing precision requires data validation"
@@ -287,8 +291,10 @@ namespace DatabaseStructureCompare.Services
                 if (sc.Scale.HasValue && tc.Scale.HasValue && sc.Scale != tc.Scale)
                 {
                     // Decreasing scale is rated Medium, unlike decreasing precision which is High.
-                    // Neither case is preselected and both get no SQL.
-                    bool isExpansion = sc.Scale.Value > tc.Scale.Value;
+                    // Neither case is preselected and both get no SQL. A larger scale is a widening
+                    // only when precision grows with it, keeping the digits before the decimal point.
+                    bool isExpansion = sc.Scale.Value > tc.Scale.Value &&
+                                       (sc.Precision ?? 0) - sc.Scale.Value >= (tc.Precision ?? 0) - tc.Scale.Value;
                     result.Differences.Add(new CompareDifference
                     {
                         DifferenceType = DifferenceType.DifferentScale,
@@ -298,7 +304,7 @@ namespace DatabaseStructureCompare.Services
                         SourceDefinition = $"Scale: {sc.Scale.Value}",
                         TargetDefinition = $"Scale: {tc.Scale.Value}",
                         RecommendedAction = isExpansion
-                            ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()}"
+                            ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
                             : "Review manually - decreasing scale may cause data loss",
                         IsSelected = isExpansion,
                         Notes = isExpansion ? "Safe to increase decimal scale (adds precision)" : "Decreasing scale may truncate decimal values - review data first"

@@ -25,9 +25,9 @@ namespace DatabaseStructureCompare.Services
             // Rows
             foreach (var diff in result.Differences)
             {
-                // Difference type, risk, table and column are quoted but not passed through
-                // EscapeCsv, so a double quote inside one of them ends the field early.
-                csv.AppendLine($"\"{diff.GetDifferenceTypeDescription()}\",\"{diff.RiskLevel}\",\"{diff.TableName}\",\"{diff.ColumnName}\",\"{EscapeCsv(diff.SourceDefinition)}\",\"{EscapeCsv(diff.TargetDefinition)}\",\"{EscapeCsv(diff.RecommendedAction)}\",\"{EscapeCsv(diff.Notes)}\"");
+                // Difference type and risk are fixed texts; the table and column names come from
+                // the databases, so they pass through EscapeCsv like the definitions.
+                csv.AppendLine($"\"{diff.GetDifferenceTypeDescription()}\",\"{diff.RiskLevel}\",\"{EscapeCsv(diff.TableName)}\",\"{EscapeCsv(diff.ColumnName)}\",\"{EscapeCsv(diff.SourceDefinition)}\",\"{EscapeCsv(diff.TargetDefinition)}\",\"{EscapeCsv(diff.RecommendedAction)}\",\"{EscapeCsv(diff.Notes)}\"");
             }
 
             // The file is overwritten if it exists; WriteAllText with no encoding argument writes
@@ -101,12 +101,12 @@ namespace DatabaseStructureCompare.Services
                 var riskClass = $"risk-{diff.RiskLevel.ToString().ToLower()}";
                 
                 html.AppendLine("        <tr>");
-                // Type, table and column cells are written without EscapeHtml, unlike the
-                // definition cells below.
+                // The type cell is a fixed text; table and column names come from the databases
+                // and are escaped like the definition cells below.
                 html.AppendLine($"            <td>{diff.GetDifferenceTypeDescription()}</td>");
                 html.AppendLine($"            <td class='{riskClass}'>{diff.RiskLevel}</td>");
-                html.AppendLine($"            <td>{diff.TableName}</td>");
-                html.AppendLine($"            <td>{diff.ColumnName}</td>");
+                html.AppendLine($"            <td>{EscapeHtml(diff.TableName)}</td>");
+                html.AppendLine($"            <td>{EscapeHtml(diff.ColumnName)}</td>");
                 // Definitions can hold SQL with < and > comparisons, so they are escaped to stop
                 // the browser reading them as markup.
                 html.AppendLine($"            <td>{EscapeHtml(diff.SourceDefinition)}</td>");

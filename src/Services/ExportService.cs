@@ -24,8 +24,9 @@ namespace DatabaseStructureCompare.Services
             foreach (var diff in result.Differences)
             {
                 // Every field is quoted, so commas and line breaks inside definitions stay within
-                // one cell. Only the fields passed through EscapeCsv have their quotes doubled.
-                csv.AppendLine($"\"{diff.GetDifferenceTypeDescription()}\",\"{diff.RiskLevel}\",\"{diff.TableName}\",\"{diff.ColumnName}\",\"{EscapeCsv(diff.SourceDefinition)}\",\"{EscapeCsv(diff.TargetDefinition)}\",\"{EscapeCsv(diff.RecommendedAction)}\",\"{EscapeCsv(diff.Notes)}\"");
+                // one cell. Names and definitions come from the databases, so their quotes are
+                // doubled by EscapeCsv.
+                csv.AppendLine($"\"{diff.GetDifferenceTypeDescription()}\",\"{diff.RiskLevel}\",\"{EscapeCsv(diff.TableName)}\",\"{EscapeCsv(diff.ColumnName)}\",\"{EscapeCsv(diff.SourceDefinition)}\",\"{EscapeCsv(diff.TargetDefinition)}\",\"{EscapeCsv(diff.RecommendedAction)}\",\"{EscapeCsv(diff.Notes)}\"");
             }
 
             // WriteAllText without an encoding writes UTF-8 without a byte-order mark.
@@ -95,8 +96,8 @@ namespace DatabaseStructureCompare.Services
                 html.AppendLine("        <tr>");
                 html.AppendLine($"            <td>{diff.GetDifferenceTypeDescription()}</td>");
                 html.AppendLine($"            <td class='{riskClass}'>{diff.RiskLevel}</td>");
-                html.AppendLine($"            <td>{diff.TableName}</td>");
-                html.AppendLine($"            <td>{diff.ColumnName}</td>");
+                html.AppendLine($"            <td>{EscapeHtml(diff.TableName)}</td>");
+                html.AppendLine($"            <td>{EscapeHtml(diff.ColumnName)}</td>");
                 html.AppendLine($"            <td>{EscapeHtml(diff.SourceDefinition)}</td>");
                 html.AppendLine($"            <td>{EscapeHtml(diff.TargetDefinition)}</td>");
                 html.AppendLine($"            <td>{EscapeHtml(diff.RecommendedAction)}</td>");

@@ -219,7 +219,8 @@ namespace DatabaseStructureCompare.Services
                 conn.Open();
 
                 SqlTransaction tx = null;
-                if (options.UseTransaction)
+                // Null options run in a transaction, as UsedTransaction above says.
+                if (options?.UseTransaction ?? true)
                 {
                     tx = conn.BeginTransaction();
                     result.UsedTransaction = true;
@@ -251,9 +252,9 @@ namespace DatabaseStructureCompare.Services
                                 if (tx != null)
                                     cmd.Transaction = tx;
                                 cmd.CommandType = CommandType.Text;
-                                // A zero or negative TimeoutSeconds falls back to 60 seconds per
-                                // batch.
-                                cmd.CommandTimeout = options.TimeoutSeconds > 0 ? options.TimeoutSeconds : 60;
+                                // A zero or negative TimeoutSeconds, or no options, falls back to
+                                // 60 seconds per batch.
+                                cmd.CommandTimeout = options?.TimeoutSeconds > 0 ? options.TimeoutSeconds : 60;
 
                                 var stepSw = Stopwatch.StartNew();
                                 // A skipped batch is still sent to the server. It is only labelled
@@ -300,7 +301,7 @@ namespace DatabaseStructureCompare.Services
 
                             // Inside a transaction the first failure ends the run. Work already
                             // done is rolled back and the remaining batches are never sent.
-                            if (options.UseTransaction)
+                            if (tx != null)
                             {
                                 try
                                 {

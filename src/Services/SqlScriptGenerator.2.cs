@@ -279,16 +279,15 @@ namespace DatabaseStructureCompare.Services
                         sb.AppendLine("IF EXISTS (SELECT 1 FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS");
                         sb.AppendLine("           WHERE CONSTRAINT_TYPE='PRIMARY KEY' AND TABLE_NAME='" + diff.TableName + "')");
                         sb.AppendLine("BEGIN");
-                        // The variable name carries the table name so that each block declares a
-                        // distinct variable. Each block also ends with GO, which closes the batch
-                        // the DECLARE belongs to.
-                        sb.AppendLine("    DECLARE @pkName_" + diff.TableName + " NVARCHAR(256);");
-                        sb.AppendLine("    SELECT @pkName_" + diff.TableName + " = CONSTRAINT_NAME");
+                        // Each block ends with GO, which closes the batch the DECLARE belongs to, so
+                        // one fixed variable name serves every table, whatever its name holds.
+                        sb.AppendLine("    DECLARE @pkName NVARCHAR(256);");
+                        sb.AppendLine("    SELECT @pkName = CONSTRAINT_NAME");
                         sb.AppendLine("    FROM   INFORMATION_SCHEMA.TABLE_CONSTRAINTS");
                         sb.AppendLine("    WHERE  CONSTRAINT_TYPE='PRIMARY KEY' AND TABLE_NAME='" + diff.TableName + "';");
                         // The constraint name is only known at run time, so the DROP is built as
                         // dynamic SQL and run through EXEC.
-                        sb.AppendLine("    EXEC('ALTER TABLE [dbo].[" + diff.TableName + "] DROP CONSTRAINT [' + @pkName_" + diff.TableName + " + ']');");
+                        sb.AppendLine("    EXEC('ALTER TABLE [dbo].[" + diff.TableName + "] DROP CONSTRAINT [' + @pkName + ']');");
                         sb.AppendLine("    PRINT 'Dropped PK on [" + diff.TableName + "]';");
                         sb.AppendLine("END");
                         sb.AppendLine("GO");
@@ -369,15 +368,15 @@ namespace DatabaseStructureCompare.Services
                 else
                     definition = diff.RecommendedAction ?? "";
 
-                // Leading BOM, zero-width and no-break spaces are stripped before the "--" test
-                // below, so a body that starts with invisible characters is not mistaken for a
-                // comment-only body and does not end up ahead of CREATE, where the ALTER-to-CREATE
-                // regex would miss it.
+                // Leading BOM, zero-width and no-break spaces are stripped, so they do not end up
+                // ahead of CREATE, where the ALTER-to-CREATE regex would miss them.
                 definition = definition.TrimStart('\uFEFF', '\u200B', '\u00A0', '\r', '\n', ' ', '\t');
 
-                // Guard: only proceed if there is an actual definition body
+                // Guard: only proceed if there is an actual definition body. A stored definition
+                // may open with header comments, so the CREATE or ALTER is looked for anywhere;
+                // a comment-only placeholder has none.
                 bool hasDefinition = !string.IsNullOrWhiteSpace(definition)
-                    && !definition.StartsWith("--");
+                    && Regex.IsMatch(definition, @"\b(CREATE|ALTER)\s+(OR\s+ALTER\s+)?(PROC(EDURE)?|VIEW|FUNCTION|TRIGGER)\b", RegexOptions.IgnoreCase);
 
                 if (!hasDefinition)
                 {
@@ -650,7 +649,8 @@ namespace DatabaseStructureCompare.Services
             bool isHighRisk = diff.RiskLevel == RiskLevel.High ||
                               (diff.RecommendedAction != null && diff.RecommendedAction.StartsWith("Review manually", StringComparison.OrdinalIgnoreCase));
 
-            if ((isHighRisk && !diff.IsSelected))
+            // A "Review manually" action is a note, not SQL, so it is skipped even when selected.
+            if ((isHighRisk && !diff.IsSelected) || diff.RecommendedAction?.StartsWith("Review manually", StringComparison.OrdinalIgnoreCase) == true)
             {
                 // HIGH RISK change without explicit user selection - skip with comment
                 sb.AppendLine($"    -- HIGH RISK: This change requires manual review");
@@ -659,8 +659,7 @@ namespace DatabaseStructureCompare.Services
             }
             else
             {
-                // This warning depends on RiskLevel alone, so a selected "Review manually" action
-                // that is not High risk gets no warning before it is emitted.
+                // This warning depends on RiskLevel alone; "Review manually" notes never reach it.
                 if (diff.RiskLevel == RiskLevel.High)
                 {
                     sb.AppendLine($"    -- WARNING: HIGH RISK change - User explicitly selected to apply");

@@ -299,14 +299,15 @@ namespace DatabaseStructureCompare.Services
                         sb.AppendLine("           WHERE CONSTRAINT_TYPE='PRIMARY KEY' AND TABLE_NAME='" + EscapeLiteral(diff.TableName) + "')");
                         sb.AppendLine("BEGIN");
                         // A local variable lasts only until the next GO, so the name is declared,
-                        // looked up and used inside this one batch.
-                        sb.AppendLine("    DECLARE @pkName_" + diff.TableName + " NVARCHAR(256);");
-                        sb.AppendLine("    SELECT @pkName_" + diff.TableName + " = CONSTRAINT_NAME");
+                        // looked up and used inside this one batch; one fixed variable name serves
+                        // every table, whatever characters its name holds.
+                        sb.AppendLine("    DECLARE @pkName NVARCHAR(256);");
+                        sb.AppendLine("    SELECT @pkName = CONSTRAINT_NAME");
                         sb.AppendLine("    FROM   INFORMATION_SCHEMA.TABLE_CONSTRAINTS");
                         sb.AppendLine("    WHERE  CONSTRAINT_TYPE='PRIMARY KEY' AND TABLE_NAME='" + EscapeLiteral(diff.TableName) + "';");
                         // DROP CONSTRAINT takes an identifier, not a variable, so the name found
                         // above is spliced into dynamic SQL and run with EXEC.
-                        sb.AppendLine("    EXEC('ALTER TABLE [dbo].[" + diff.TableName + "] DROP CONSTRAINT [' + @pkName_" + diff.TableName + " + ']');");
+                        sb.AppendLine("    EXEC('ALTER TABLE [dbo].[" + diff.TableName + "] DROP CONSTRAINT [' + @pkName + ']');");
                         sb.AppendLine("    PRINT 'Dropped PK on [" + diff.TableName + "]';");
                         sb.AppendLine("END");
                         sb.AppendLine("GO");
@@ -319,9 +320,12 @@ namespace DatabaseStructureCompare.Services
                     else if (actionUpper.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
                     {
                         // Non-PK index has a CREATE -- wrap in IF EXISTS so it's safe to
-                        // re-run (DROP + CREATE rebuilds the index from STD definition).
+                        // re-run. WITH (DROP_EXISTING = ON) rebuilds the index in place; a CREATE
+                        // without it needs the old index dropped first.
                         sb.AppendLine("IF EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo." + EscapeLiteral(diff.TableName) + "') AND name = '" + idxName.Replace("'", "''") + "')");
                         sb.AppendLine("BEGIN");
+                        if (!HasWord(actionUpper, "DROP_EXISTING"))
+                            sb.AppendLine("    DROP INDEX [" + idxName + "] ON [dbo].[" + diff.TableName + "];");
                         sb.AppendLine("    " + actionUpper + ";");
                         sb.AppendLine("    PRINT 'Rebuilt index [" + idxName + "] on [" + diff.TableName + "] to STD definition';");
                         sb.AppendLine("END");
@@ -651,11 +655,10 @@ namespace DatabaseStructureCompare.Services
             // Skip HIGH RISK changes with warning comments
             // IMPORTANT: If user explicitly SELECTED this item, include it even if High Risk
             bool isHighRisk = diff.RiskLevel == RiskLevel.High && !diff.IsSelected;
-            // An action starting with "Review manually" is treated like a high-risk one, again
-            // only when it is unselected.
+            // An action starting with "Review manually" is a note, not SQL, so it is skipped even
+            // when the user selected it.
             bool isManualReview = diff.RecommendedAction != null &&
-                                  diff.RecommendedAction.StartsWith("Review manually", StringComparison.OrdinalIgnoreCase) &&
-                                  !diff.IsSelected;
+                                  diff.RecommendedAction.StartsWith("Review manually", StringComparison.OrdinalIgnoreCase);
 
             // The skipped branch still emits a PRINT. A BEGIN/END holding nothing but comments
             // would not compile.
