@@ -427,7 +427,7 @@ namespace DatabaseStructureCompare.Forms
                 // Used only when neither the user's folder nor the registry lookup produced a
                 // value.
                 if (string.IsNullOrWhiteSpace(backupDir))
-                    backupDir = @"C:\\Program Files\\Microsoft SQL Server\\MSSQL15.MSSQLSERVER\\MSSQL\\Backup";
+                    backupDir = @"C:\Program Files\Microsoft SQL Server\MSSQL15.MSSQLSERVER\MSSQL\Backup";
 
                 // Makes sure a separator is present before the file name is appended. For example,
                 // "D:\Bak" becomes "D:\Bak\Shop_....bak" rather than "D:\BakShop_....bak".

@@ -129,6 +129,9 @@ namespace DatabaseStructureCompare.Helpers
         /// </summary>
         public static void BindComparisonResult(DataGridView grid, CompareResult result)
         {
+            // The full list is kept on the grid, so each filter below starts from every
+            // difference again and clearing a filter shows all rows.
+            grid.Tag = result?.Differences;
             if (result == null || result.Differences == null)
             {
                 grid.DataSource = null;
@@ -149,7 +152,8 @@ namespace DatabaseStructureCompare.Helpers
         public static void ApplyRiskLevelColors(DataGridView grid)
         {
             // Only the Risk cell is coloured. A RiskLevel other than Low, Medium or High keeps a
-            // white background.
+            // white background. One bold font serves every row of this pass.
+            Font boldFont = new Font(grid.Font, FontStyle.Bold);
             foreach (DataGridViewRow row in grid.Rows)
             {
                 CompareDifference diff = row.DataBoundItem as CompareDifference;
@@ -175,7 +179,7 @@ namespace DatabaseStructureCompare.Helpers
                     {
                         row.Cells["colRisk"].Style.BackColor = riskColor;
                         row.Cells["colRisk"].Style.ForeColor = Color.Black;
-                        row.Cells["colRisk"].Style.Font = new Font(grid.Font, FontStyle.Bold);
+                        row.Cells["colRisk"].Style.Font = boldFont;
                     }
                 }
             }
@@ -189,10 +193,10 @@ namespace DatabaseStructureCompare.Helpers
             BindingSource bindingSource = grid.DataSource as BindingSource;
             if (bindingSource != null)
             {
-                // Filtering works only while the BindingSource holds a List<CompareDifference>.
-                // Each call narrows the list bound now. A null or empty riskLevels rebinds that
-                // same list and does not bring back rows removed by an earlier filter.
-                List<CompareDifference> allDifferences = bindingSource.DataSource as List<CompareDifference>;
+                // Filtering starts from the full list BindComparisonResult kept on the grid (or the
+                // list bound now, for a grid bound elsewhere). A null or empty riskLevels rebinds
+                // every difference.
+                List<CompareDifference> allDifferences = grid.Tag as List<CompareDifference> ?? bindingSource.DataSource as List<CompareDifference>;
                 if (allDifferences != null)
                 {
                     if (riskLevels == null || riskLevels.Count == 0)
@@ -215,11 +219,11 @@ namespace DatabaseStructureCompare.Helpers
         /// </summary>
         public static void FilterByDifferenceType(DataGridView grid, List<DifferenceType> types)
         {
-            // Same narrowing rule as FilterByRiskLevel, matched on DifferenceType.
+            // Same rule as FilterByRiskLevel, matched on DifferenceType.
             BindingSource bindingSource = grid.DataSource as BindingSource;
             if (bindingSource != null)
             {
-                List<CompareDifference> allDifferences = bindingSource.DataSource as List<CompareDifference>;
+                List<CompareDifference> allDifferences = grid.Tag as List<CompareDifference> ?? bindingSource.DataSource as List<CompareDifference>;
                 if (allDifferences != null)
                 {
                     if (types == null || types.Count == 0)
