@@ -85,7 +85,10 @@ namespace DatabaseStructureCompare.Models
             // composite key order is meaningful; the sort uses the default culture comparer.
             if (!Columns.OrderBy(c => c).SequenceEqual(other.Columns.OrderBy(c => c), StringComparer.OrdinalIgnoreCase))
                 return false;
-            if (!ReferencedColumns.OrderBy(c => c).SequenceEqual(other.ReferencedColumns.OrderBy(c => c), StringComparer.OrdinalIgnoreCase))
+            // Parent columns are compared paired with their child columns, so keys that map the
+            // same columns differently stay apart.
+            if (!Columns.Zip(ReferencedColumns, (c, r) => c + "→" + r).OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
+                    .SequenceEqual(other.Columns.Zip(other.ReferencedColumns, (c, r) => c + "→" + r).OrderBy(p => p, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase))
                 return false;
             // Delete and update actions are compared case-sensitively, unlike names.
             if (DeleteAction != other.DeleteAction) return false;

@@ -109,8 +109,10 @@ namespace DatabaseStructureCompare.Models
             // key.
             if (!thisCols.SequenceEqual(otherCols, StringComparer.OrdinalIgnoreCase)) return false;
 
-            var thisRefCols = ReferencedColumns.OrderBy(c => c).ToList();
-            var otherRefCols = other.ReferencedColumns.OrderBy(c => c).ToList();
+            // Parent columns are compared paired with their child columns, so keys that map the
+            // same columns differently stay apart.
+            var thisRefCols = Columns.Zip(ReferencedColumns, (c, r) => c + "→" + r).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
+            var otherRefCols = other.Columns.Zip(other.ReferencedColumns, (c, r) => c + "→" + r).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
             if (!thisRefCols.SequenceEqual(otherRefCols, StringComparer.OrdinalIgnoreCase)) return false;
 
             // Compare cascade actions

@@ -36,9 +36,8 @@ namespace DatabaseStructureCompare.Models
         public bool IsSameDefinition(FunctionSchema other)
         {
             if (other == null) return false;
-            // When this definition is null the two are reported as the same, whatever the other
-            // holds.
-            if (Definition == null) return true;
+            // A null definition (encrypted, unreadable) matches only another null one.
+            if (Definition == null) return other.Definition == null;
             
             var norm1 = NormaliseDefAdvanced(Definition);
             var norm2 = NormaliseDefAdvanced(other.Definition);
@@ -52,8 +51,9 @@ namespace DatabaseStructureCompare.Models
             
             // Comments are removed before whitespace is collapsed, so comment-only edits do not
             // count as differences; the patterns also match inside string literals.
-            def = Regex.Replace(def, @"--[^\r\n]*", "", RegexOptions.Multiline);
-            def = Regex.Replace(def, @"/\*.*?\*/", "", RegexOptions.Singleline);
+            // Both kinds go in one pass, left to right, so a "--" inside a block comment cannot
+            // cut its closing marker.
+            def = Regex.Replace(def, @"/\*.*?\*/|--[^\r\n]*", "", RegexOptions.Singleline);
             // ALTER and CREATE forms of the same body compare equal.
             def = Regex.Replace(def, @"\bALTER\s+FUNCTION\b", "CREATE FUNCTION", RegexOptions.IgnoreCase);
             def = Regex.Replace(def, @"\bSET\s+(ANSI_NULLS|QUOTED_IDENTIFIER)\s+(ON|OFF)\b", "", RegexOptions.IgnoreCase);

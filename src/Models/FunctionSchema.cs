@@ -51,9 +51,9 @@ namespace DatabaseStructureCompare.Models
         {
             if (other == null) return false;
 
-            // Handle NULL definitions
+            // Handle NULL definitions: an unreadable (encrypted) one matches only another
             if (this.Definition == null)
-                return true; // Can't compare if definition is NULL
+                return other.Definition == null;
 
             // Use advanced normalisation for better comparison
             string thisNormalised = NormaliseDefAdvanced(this.Definition);
@@ -74,9 +74,9 @@ namespace DatabaseStructureCompare.Models
 
             string normalised = def;
 
-            // Remove SQL comments (-- style and /* */ style)
-            normalised = Regex.Replace(normalised, @"--[^\r\n]*", "", RegexOptions.Multiline);
-            normalised = Regex.Replace(normalised, @"/\*.*?\*/", "", RegexOptions.Singleline);
+            // Remove SQL comments (/* */ style and -- style) in one pass, left to right, so a "--"
+            // inside a block comment cannot cut its closing marker
+            normalised = Regex.Replace(normalised, @"/\*.*?\*/|--[^\r\n]*", "", RegexOptions.Singleline);
 
             // Replace "ALTER FUNCTION" with "CREATE FUNCTION" (for comparison purposes)
             normalised = Regex.Replace(normalised, @"\bALTER\s+FUNCTION\b", "CREATE FUNCTION", RegexOptions.IgnoreCase);

@@ -34,9 +34,8 @@ namespace DatabaseStructureCompare.Models
         public bool IsSameDefinition(StoredProcedureSchema other)
         {
             if (other == null) return false;
-            // When this definition is null the two are reported as the same, whatever the other
-            // holds.
-            if (Definition == null) return true;
+            // A null definition (encrypted, unreadable) matches only another null one.
+            if (Definition == null) return other.Definition == null;
             
             string norm1 = NormaliseDefAdvanced(Definition);
             string norm2 = NormaliseDefAdvanced(other.Definition);
@@ -51,11 +50,9 @@ namespace DatabaseStructureCompare.Models
         {
             if (string.IsNullOrWhiteSpace(def)) return "";
             
-            // Remove single-line comments
-            def = Regex.Replace(def, @"--[^\r\n]*", "", RegexOptions.Multiline);
-            
-            // Remove multi-line comments
-            def = Regex.Replace(def, @"/\*.*?\*/", "", RegexOptions.Singleline);
+            // Remove multi-line and single-line comments in one pass, left to right, so a "--"
+            // inside a block comment cannot cut its closing marker
+            def = Regex.Replace(def, @"/\*.*?\*/|--[^\r\n]*", "", RegexOptions.Singleline);
             
             // Normalize ALTER PROCEDURE / ALTER PROC to CREATE PROCEDURE
             def = Regex.Replace(def, @"\bALTER\s+(PROCEDURE|PROC)\b", "CREATE PROCEDURE", RegexOptions.IgnoreCase);

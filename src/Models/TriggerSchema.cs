@@ -30,11 +30,11 @@ namespace DatabaseStructureCompare.Models
         {
             if (other == null) return false;
 
-            // When this definition is null, any non-null other counts as identical, so a
-            // null-versus-text pair is not reported as different.
+            // A null definition (encrypted, unreadable) matches only another null one, so an
+            // unreadable STD trigger against readable customer text is reported as different.
             if (this.Definition == null)
             {
-                return true;
+                return other.Definition == null;
             }
 
             string defA = NormaliseDefAdvanced(this.Definition);
@@ -49,11 +49,10 @@ namespace DatabaseStructureCompare.Models
         {
             if (string.IsNullOrWhiteSpace(def)) return "";
 
-            // Line comments are removed before block comments, so a "--" inside a block comment
-            // can cut that block's closing marker. Comment-like text inside string literals is
-            // stripped too.
-            def = Regex.Replace(def, @"--[^\r\n]*", "", RegexOptions.Multiline);
-            def = Regex.Replace(def, @"/\*.*?\*/", "", RegexOptions.Singleline);
+            // Block and line comments are removed in one pass, left to right, so a "--" inside a
+            // block comment cannot cut that block's closing marker. Comment-like text inside
+            // string literals is stripped too.
+            def = Regex.Replace(def, @"/\*.*?\*/|--[^\r\n]*", "", RegexOptions.Singleline);
             // ALTER is rewritten to CREATE so that scripted forms of the same trigger compare as
             // equal.
             def = Regex.Replace(def, @"\bALTER\s+TRIGGER\b", "CREATE TRIGGER", RegexOptions.IgnoreCase);

@@ -17,7 +17,8 @@ namespace DatabaseStructureCompare.Models
         }
 
         /// <summary>
-        /// Same rules as TriggerSchema: null other is false, and null own definition is true.
+        /// Same rules as TriggerSchema: null other is false, and a null own definition matches only
+        /// a null one.
         /// </summary>
         public bool IsSameDefinition(ViewSchema other)
         {
@@ -25,7 +26,7 @@ namespace DatabaseStructureCompare.Models
 
             if (this.Definition == null)
             {
-                return true;
+                return other.Definition == null;
             }
 
             string defA = NormaliseDefAdvanced(this.Definition);
@@ -40,8 +41,7 @@ namespace DatabaseStructureCompare.Models
         {
             if (string.IsNullOrWhiteSpace(def)) return "";
 
-            def = Regex.Replace(def, @"--[^\r\n]*", "", RegexOptions.Multiline);
-            def = Regex.Replace(def, @"/\*.*?\*/", "", RegexOptions.Singleline);
+            def = Regex.Replace(def, @"/\*.*?\*/|--[^\r\n]*", "", RegexOptions.Singleline);
             // Maps ALTER VIEW to CREATE VIEW so scripted variants compare equal. Comments, SET
             // options and GO lines are removed just as for triggers.
             def = Regex.Replace(def, @"\bALTER\s+VIEW\b", "CREATE VIEW", RegexOptions.IgnoreCase);
