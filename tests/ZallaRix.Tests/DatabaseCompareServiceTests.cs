@@ -44,10 +44,12 @@ namespace DatabaseStructureCompare.Tests
         {
             var std = Table("T", Col("Grow", "varchar", len: 100), Col("ToMax", "varchar", len: -1), Col("Shrink", "varchar", len: 10),
                             Col("Prec", "decimal", precision: 10, scale: 2), Col("Type", "int", false),
-                            Col("NotNull", "int", false), Col("Def", "int", def: "((1))"));
+                            Col("NotNull", "int", false), Col("Def", "int", def: "((1))"),
+                            Col("Code", "varchar", false, len: 30), Col("Rate", "decimal", precision: 10, scale: 4));
             var cus = Table("T", Col("Grow", "varchar", len: 50), Col("ToMax", "varchar", len: 8000), Col("Shrink", "varchar", len: 20),
                             Col("Prec", "decimal", precision: 18, scale: 2), Col("Type", "bigint", true),
-                            Col("NotNull", "int", true), Col("Def", "int"));
+                            Col("NotNull", "int", true), Col("Def", "int"),
+                            Col("Code", "varchar", false, len: 20), Col("Rate", "decimal", precision: 10, scale: 2));
             var d = CompareTables(std, cus).Differences;
             Assert.Equal("Low,Low,High", string.Join(",", d.Take(3).Select(x => x.RiskLevel)));
             Assert.Equal(DifferenceType.DifferentPrecision, d[3].DifferenceType);
@@ -57,7 +59,12 @@ namespace DatabaseStructureCompare.Tests
             Assert.Equal(DifferenceType.DifferentColumnType, d[4].DifferenceType);
             Assert.Equal((DifferenceType.DifferentNullable, RiskLevel.High, false), (d[5].DifferenceType, d[5].RiskLevel, d[5].IsSelected));
             Assert.Equal((DifferenceType.DifferentDefaultValue, "((1))", "(none)"), (d[6].DifferenceType, d[6].SourceDefinition, d[6].TargetDefinition));
-            Assert.Equal(7, d.Count);
+            // A widened NOT NULL column stays NOT NULL.
+            Assert.Equal("ALTER TABLE [dbo].[T] ALTER COLUMN [Code] varchar(30) NOT NULL", d[7].RecommendedAction);
+            // A larger scale at the same precision leaves fewer digits before the point.
+            Assert.Equal((DifferenceType.DifferentScale, false), (d[8].DifferenceType, d[8].IsSelected));
+            Assert.StartsWith("Review manually", d[8].RecommendedAction);
+            Assert.Equal(9, d.Count);
         }
 
         [Fact]
@@ -129,10 +136,23 @@ namespace DatabaseStructureCompare.Tests
             cus.StoredProcedures.Add(new StoredProcedureSchema { Name = "spPawn", Definition = "alter procedure spPawn as select 1" });
             cus.Functions.Add(new FunctionSchema { Name = "fnTax", FunctionType = "SCALAR", Definition = "CREATE FUNCTION fnTax() RETURNS int AS BEGIN RETURN 8 END" });
             cus.Views.Add(new ViewSchema { ViewName = "vLocal", Definition = "CREATE VIEW vLocal AS SELECT 2 AS B" });
+            // An unreadable (encrypted) STD view or trigger differs from readable customer text,
+            // and a dashed header comment does not hide the body after it.
+            std.Views.Add(new ViewSchema { ViewName = "vLock" });
+            cus.Views.Add(new ViewSchema { ViewName = "vLock", Definition = "CREATE VIEW vLock AS SELECT 1 AS A" });
+            TableSchema Audited(string body)
+            {
+                var t = Table("Ticket", Col("Id", "int"));
+                t.Triggers.Add(new TriggerSchema { TriggerName = "trLock", TableName = "Ticket", Definition = body == null ? null : "CREATE TRIGGER trLock ON Ticket AFTER UPDATE AS SELECT 1" });
+                t.Triggers.Add(new TriggerSchema { TriggerName = "trAudit", TableName = "Ticket", Definition = "CREATE TRIGGER trAudit ON Ticket AFTER INSERT AS\n/*----------\n  Audit\n----------*/\nPRINT '" + body + "' /* done */" });
+                return t;
+            }
+            std.Tables.Add(Audited(null));
+            cus.Tables.Add(Audited("customer"));
 
             var d = Compare(std, cus).Differences;
-            Assert.Equal("MissingView,ExtraView,DifferentFunction", Kinds(d));
-            Assert.Equal("CREATE FUNCTION fnTax() RETURNS int AS BEGIN RETURN 7 END", d[2].SourceObjectDefinition);
+            Assert.Equal("DifferentTrigger,DifferentTrigger,MissingView,DifferentView,ExtraView,DifferentFunction", Kinds(d));
+            Assert.Equal("CREATE FUNCTION fnTax() RETURNS int AS BEGIN RETURN 7 END", d[5].SourceObjectDefinition);
         }
     }
 }

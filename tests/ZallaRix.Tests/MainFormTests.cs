@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DatabaseStructureCompare.Forms;
+using DatabaseStructureCompare.Helpers;
 using DatabaseStructureCompare.Models;
 using DatabaseStructureCompare.Services;
 using Xunit;
@@ -61,6 +63,14 @@ namespace DatabaseStructureCompare.Tests
 
                 Ui.Click(form, "btnClearFilter");
                 Assert.Equal("Showing 5 / 5", count.Text);
+                Assert.Equal(5, grid.Rows.Count);
+
+                // The grid helper's filters start from every difference each time.
+                Ui.Call(form, "DisplayResults");
+                DataGridViewHelper.FilterByRiskLevel(grid, new List<RiskLevel> { RiskLevel.Medium });
+                DataGridViewHelper.FilterByDifferenceType(grid, new List<DifferenceType> { DifferenceType.MissingColumn });
+                Assert.Equal("Phone", grid.Rows.Cast<DataGridViewRow>().Single().Cells["colColumn"].Value);
+                DataGridViewHelper.FilterByRiskLevel(grid, null);
                 Assert.Equal(5, grid.Rows.Count);
             });
         }
@@ -127,7 +137,7 @@ namespace DatabaseStructureCompare.Tests
         }
 
         [Theory]
-        [InlineData(".html", "<table>")]
+        [InlineData(".html", "<td>Tag&lt;b&gt;</td>")]
         [InlineData(".csv", "\"Low\",\"Customer\",\"Phone\"")]
         [InlineData(".txt", "Risk Distribution:")]
         public void Export_report_writes_the_format_of_the_chosen_extension(string extension, string expected)
@@ -136,6 +146,8 @@ namespace DatabaseStructureCompare.Tests
             {
                 ui.SavePath = Path.Combine(Path.GetTempPath(), "zallarix-report-" + Guid.NewGuid().ToString("N") + extension);
                 ui.MessageAnswer = DialogResult.No; // do not open the file afterwards
+                // A name from the database that holds markup is shown as text in the HTML report.
+                result.Differences.Add(new CompareDifference { DifferenceType = DifferenceType.ExtraTable, TableName = "Tag<b>" });
                 Ui.Click(form, "btnExportReport");
                 Assert.Contains(expected, File.ReadAllText(ui.SavePath));
                 File.Delete(ui.SavePath);

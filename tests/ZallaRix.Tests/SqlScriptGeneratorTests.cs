@@ -51,7 +51,13 @@ namespace DatabaseStructureCompare.Tests
             d.IsSelected = true;
             string script = Script(d);
             Assert.Contains("-- WARNING: HIGH RISK change - User explicitly selected to apply", script);
-            Assert.Contains("    ALTER TABLE [dbo].[T] ALTER COLUMN [C] varchar(10);", script);
+            Assert.Contains("    ALTER TABLE [dbo].[T] ALTER COLUMN [C] varchar(10) NULL;", script);
+
+            // A "Review manually" note is never run as SQL, even when selected.
+            var note = Diffs(Db("S", Table("T", Col("D", "decimal", precision: 8, scale: 2))), Db("C", Table("T", Col("D", "decimal", precision: 10, scale: 2)))).Single();
+            note.IsSelected = true;
+            Assert.DoesNotContain("\n    Review manually", Script(note));
+            Assert.Contains("PRINT 'SKIPPED: High-risk modification of [D] in table [T]", Script(note));
         }
 
         [Fact]
@@ -78,8 +84,12 @@ namespace DatabaseStructureCompare.Tests
             Assert.Contains("IF EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.Item') AND name = 'IX_Item')\nBEGIN\n    CREATE UNIQUE NONCLUSTERED INDEX [IX_Item] ON [dbo].[Item] ([Id]) WITH (DROP_EXISTING = ON);", rebuilt);
 
             string pk = Script(Diffs(Db("S", WithIndex("PK_Item", true)), Db("C", WithIndex("PK_Item", false)))[0]);
-            Assert.Contains("    EXEC('ALTER TABLE [dbo].[Item] DROP CONSTRAINT [' + @pkName_Item + ']');", pk);
+            Assert.Contains("    EXEC('ALTER TABLE [dbo].[Item] DROP CONSTRAINT [' + @pkName + ']');", pk);
             Assert.Contains("-- CREATE UNIQUE NONCLUSTERED INDEX [PK_Item]", pk);
+
+            // A CREATE without DROP_EXISTING drops the old index first.
+            string plain = Script(new CompareDifference { DifferenceType = DifferenceType.DifferentIndex, TableName = "Item", SourceDefinition = "IX_Item", RecommendedAction = "CREATE INDEX [IX_Item] ON [dbo].[Item] ([Id])" });
+            Assert.Contains("BEGIN\n    DROP INDEX [IX_Item] ON [dbo].[Item];\n    CREATE INDEX [IX_Item] ON [dbo].[Item] ([Id]);", plain);
         }
 
         [Fact]

@@ -77,7 +77,8 @@ namespace DatabaseStructureCompare.Tests
                 {
                     var picks = new[] { "MissingColumn:Customer.Email", "MissingTable:Supplier", "MissingIndex:GoldItem", "MissingView:vCustomerSales",
                                         "MissingStoredProcedure:spAddCustomer", "MissingFunction:fnItemsByStatus", "MissingTrigger:trCustomer_Insert",
-                                        "DifferentView:vGoldStock", "MissingDefaultConstraint:GoldItem.Status", "DifferentIndex:GoldItem" };
+                                        "DifferentView:vGoldStock", "MissingDefaultConstraint:GoldItem.Status", "DifferentIndex:GoldItem",
+                                        "DifferentColumnLength:Customer.FullName" };
                     CompareResult before = Open(form);
                     Select(before, picks);
                     string saved = Path.Combine(Path.GetTempPath(), "zallarix-apply-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -188,6 +189,9 @@ namespace DatabaseStructureCompare.Tests
         {
             // A refused login reaches the caller: Open sits outside the executor's error handling.
             Assert.ThrowsAny<Exception>(() => new MigrationExecutor().Execute("SELECT 1", new SyncOptions { PreviewOnly = false }, Target.Replace(StandIns.CustomerPassword, "wrong")));
+            // No options run the script in a transaction.
+            MigrationResult bare = new MigrationExecutor().Execute("SELECT 1", null, Target);
+            Assert.Equal(("Success", true), (bare.Status, bare.UsedTransaction));
 
             var history = new MigrationHistoryService();
             Assert.False(history.HistoryTablesExist(Target.Replace(StandIns.CustomerPassword, "wrong")));
