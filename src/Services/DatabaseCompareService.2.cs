@@ -220,11 +220,11 @@ namespace DatabaseStructureCompare.Services
                     TargetDefinition = $"{tc.DataType}({tc.Precision.Value},{tc.Scale ?? 0})",
                     RecommendedAction = canExpand
                         ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
-                        : $"Review manually — decreasing precision may cause data loss",
+                        : $"Review manually — decreasing precision or integer digits may cause data loss",
                     IsSelected = canExpand,
                     Notes = canExpand
                         ? "Safe to increase precision"
-                        : "Decreasing precision requires data validation"
+                        : "Decreasing precision or integer digits requires data validation"
                 });
             }
 
@@ -245,11 +245,11 @@ namespace DatabaseStructureCompare.Services
                     TargetDefinition = $"Scale: {tc.Scale.Value}",
                     RecommendedAction = canExpand
                         ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
-                        : $"Review manually - decreasing scale may cause data loss",
+                        : $"Review manually - decreasing scale or integer digits may cause data loss",
                     IsSelected = canExpand,
                     Notes = canExpand
                         ? "Safe to increase decimal scale (adds precision)"
-                        : "Decreasing scale may truncate decimal values - review data first"
+                        : "Decreasing scale may truncate decimal values, fewer integer digits may overflow - review data first"
                 });
             }
 

@@ -281,9 +281,9 @@ namespace DatabaseStructureCompare.Services
                         TargetDefinition = $"{tc.DataType}({tc.Precision.Value},{tc.Scale ?? 0})",
                         RecommendedAction = isExpansion
                             ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
-                            : "Review manually — decreasing precision may cause data loss",
+                            : "Review manually — decreasing precision or integer digits may cause data loss",
                         IsSelected = isExpansion,
-                        Notes = isExpansion ? "Safe to increase precision" : "Decreasing precision requires data validation"
+                        Notes = isExpansion ? "Safe to increase precision" : "Decreasing precision or integer digits requires data validation"
                     });
                 }
 
@@ -305,9 +305,9 @@ namespace DatabaseStructureCompare.Services
                         TargetDefinition = $"Scale: {tc.Scale.Value}",
                         RecommendedAction = isExpansion
                             ? $"ALTER TABLE {table.GetFullName()} ALTER COLUMN [{sc.ColumnName}] {sc.GetFullTypeDefinition()} {(tc.IsNullable ? "NULL" : "NOT NULL")}"
-                            : "Review manually - decreasing scale may cause data loss",
+                            : "Review manually - decreasing scale or integer digits may cause data loss",
                         IsSelected = isExpansion,
-                        Notes = isExpansion ? "Safe to increase decimal scale (adds precision)" : "Decreasing scale may truncate decimal values - review data first"
+                        Notes = isExpansion ? "Safe to increase decimal scale (adds precision)" : "Decreasing scale may truncate decimal values, fewer integer digits may overflow - review data first"
                     });
                 }
             }
