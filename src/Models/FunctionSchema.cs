@@ -51,7 +51,7 @@ namespace DatabaseStructureCompare.Models
         {
             if (other == null) return false;
 
-            // Handle NULL definitions: an unreadable (encrypted) one matches only another
+            // Handle NULL definitions: an unreadable (encrypted) one matches only another one
             if (this.Definition == null)
                 return other.Definition == null;
 
