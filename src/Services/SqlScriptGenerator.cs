@@ -219,21 +219,21 @@ namespace DatabaseStructureCompare.Services
                 foreach (var diff in missingIndexes)
                 {
                     sb.AppendLine($"-- {diff.TableName} : {SanitizeComment(diff.SourceDefinition)}  |  {SanitizeComment(diff.Notes)}");
-                    string stmt  = diff.RecommendedAction?.Trim() ?? "";
+                    string stmt = diff.RecommendedAction?.Trim() ?? "";
                     // HasWord matches whole words only, so "NONCLUSTERED" never counts as
                     // "CLUSTERED". A statement containing both words is treated as nonclustered.
-                    bool   isCl  = HasWord(stmt, "CLUSTERED") && !HasWord(stmt, "NONCLUSTERED");
+                    bool isClustered = HasWord(stmt, "CLUSTERED") && !HasWord(stmt, "NONCLUSTERED");
                     // Returns an empty string when the statement has no "INDEX [name]" form, for
                     // example an unbracketed name.
-                    string idxNm = ExtractBracketedName(stmt, "INDEX");
-                    sb.AppendLine($"IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.{EscapeLiteral(diff.TableName)}') AND name = '{idxNm.Replace("'","''")}')");
+                    string idxName = ExtractBracketedName(stmt, "INDEX");
+                    sb.AppendLine($"IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.{EscapeLiteral(diff.TableName)}') AND name = '{idxName.Replace("'","''")}')");
                     sb.AppendLine("BEGIN");
-                    if (isCl)
+                    if (isClustered)
                     {
-                        // Because isCl excludes any statement already containing NONCLUSTERED, the
-                        // whole-word replace cannot produce "NONNONCLUSTERED".
-                        string nCl  = Regex.Replace(stmt, @"\bCLUSTERED\b", "NONCLUSTERED",
-                                      RegexOptions.IgnoreCase);
+                        // Because isClustered excludes any statement already containing
+                        // NONCLUSTERED, the whole-word replace cannot produce "NONNONCLUSTERED".
+                        string nonClustered = Regex.Replace(stmt, @"\bCLUSTERED\b", "NONCLUSTERED",
+                                              RegexOptions.IgnoreCase);
                         // SQL Server allows only one clustered index per table. The fallback keeps
                         // the index from failing when the target already has one.
                         sb.AppendLine($"    IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo.{EscapeLiteral(diff.TableName)}') AND type_desc = 'CLUSTERED')");
@@ -244,7 +244,7 @@ namespace DatabaseStructureCompare.Services
                         sb.AppendLine("    ELSE");
                         sb.AppendLine("    BEGIN");
                         sb.AppendLine("        -- Target already has a clustered index; creating NONCLUSTERED index instead");
-                        sb.AppendLine($"        {nCl};");
+                        sb.AppendLine($"        {nonClustered};");
                         sb.AppendLine($"        PRINT 'Created nonclustered fallback index on [{diff.TableName}]';");
                         sb.AppendLine("    END");
                     }
@@ -269,11 +269,10 @@ namespace DatabaseStructureCompare.Services
                     sb.AppendLine();
 
                     // Extract index name robustly: try "INDEX [name]" then "DROP INDEX [name]"
-                    string actionUpper = (diff.RecommendedAction ?? "").Trim();
-                    // Holds the trimmed action in its original case. Its casing is not changed.
-                    string idxName    = ExtractBracketedName(actionUpper, "INDEX");
+                    string action = (diff.RecommendedAction ?? "").Trim();
+                    string idxName = ExtractBracketedName(action, "INDEX");
                     if (idxName.Length == 0)
-                        idxName = ExtractBracketedName(actionUpper, "DROP INDEX");
+                        idxName = ExtractBracketedName(action, "DROP INDEX");
                     if (idxName.Length == 0)
                     {
                         // Last resort: grab first token of SourceDefinition
@@ -317,16 +316,16 @@ namespace DatabaseStructureCompare.Services
                         // The recreate statement is written only as a comment and does not run.
                         sb.AppendLine("-- " + SanitizeComment(diff.RecommendedAction));
                     }
-                    else if (actionUpper.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
+                    else if (action.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase))
                     {
                         // Non-PK index has a CREATE -- wrap in IF EXISTS so it's safe to
                         // re-run. WITH (DROP_EXISTING = ON) rebuilds the index in place; a CREATE
                         // without it needs the old index dropped first.
                         sb.AppendLine("IF EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID('dbo." + EscapeLiteral(diff.TableName) + "') AND name = '" + idxName.Replace("'", "''") + "')");
                         sb.AppendLine("BEGIN");
-                        if (!HasWord(actionUpper, "DROP_EXISTING"))
+                        if (!HasWord(action, "DROP_EXISTING"))
                             sb.AppendLine("    DROP INDEX [" + idxName + "] ON [dbo].[" + diff.TableName + "];");
-                        sb.AppendLine("    " + actionUpper + ";");
+                        sb.AppendLine("    " + action + ";");
                         sb.AppendLine("    PRINT 'Rebuilt index [" + idxName + "] on [" + diff.TableName + "] to STD definition';");
                         sb.AppendLine("END");
                     }
