@@ -467,10 +467,10 @@ namespace DatabaseStructureCompare.Services
             // Check for extra FKs in target
             foreach (var tfk in targetTable.ForeignKeys)
             {
-                var sfk = sourceTable.ForeignKeys.Any(f =>
+                bool exists = sourceTable.ForeignKeys.Any(f =>
                     f.ConstraintName.Equals(tfk.ConstraintName, StringComparison.OrdinalIgnoreCase));
                 // Customer-only foreign keys are reported at Low risk and never dropped.
-                if (!sfk)
+                if (!exists)
                 {
                     result.Differences.Add(new CompareDifference
                     {

@@ -83,10 +83,10 @@ END";
             // A blank or whitespace BatchId is replaced with a 32-character hex GUID. The id is
             // written back to the batch so the caller sees the stored key, and this happens even
             // when the save later fails.
-            string originalBatchId = string.IsNullOrWhiteSpace(batch.BatchId)
+            string batchId = string.IsNullOrWhiteSpace(batch.BatchId)
                 ? Guid.NewGuid().ToString("N")
                 : batch.BatchId;
-            batch.BatchId = originalBatchId;
+            batch.BatchId = batchId;
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -112,7 +112,7 @@ VALUES
                         // satisfied inside the same transaction.
                         using (SqlCommand cmd = new SqlCommand(insertBatch, conn, transaction))
                         {
-                            cmd.Parameters.AddWithValue("@BatchId",         originalBatchId);
+                            cmd.Parameters.AddWithValue("@BatchId",         batchId);
                             cmd.Parameters.AddWithValue("@ExecutedAt",      batch.ExecutedAt);
                             cmd.Parameters.AddWithValue("@ExecutedBy",      (object)batch.ExecutedBy ?? DBNull.Value);
                             cmd.Parameters.AddWithValue("@SourceServer",    (object)batch.SourceServer ?? DBNull.Value);
@@ -154,7 +154,7 @@ VALUES
                                         ? Guid.NewGuid().ToString("N") : detail.DetailId;
 
                                     cmd.Parameters.AddWithValue("@DetailId",    detailId);
-                                    cmd.Parameters.AddWithValue("@BatchId",     originalBatchId);
+                                    cmd.Parameters.AddWithValue("@BatchId",     batchId);
                                     cmd.Parameters.AddWithValue("@ObjectName",  (object)detail.ObjectName ?? DBNull.Value);
                                     cmd.Parameters.AddWithValue("@ObjectType",  (object)detail.ObjectType ?? DBNull.Value);
                                     string script = detail.Script;
