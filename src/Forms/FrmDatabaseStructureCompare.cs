@@ -1224,7 +1224,7 @@ SELECT @dir;";
         /// Copies the rows currently in the grid as tab-separated text, one line per row, with a
         /// header of the visible columns. Only rows that pass the filter are included.
         /// </summary>
-        private void btnCopyDiff_Click_1(object sender, EventArgs e)
+        private void btnCopyDiff_Click(object sender, EventArgs e)
         {
             if (_currentResult == null || dgvDifferences.Rows.Count == 0)
             {
@@ -1309,12 +1309,12 @@ SELECT @dir;";
             this.btnSaveScript = new Button();
             this.tabSummary = new TabPage();
             this.txtSummary = new TextBox();
-            this.groupBox1 = new GroupBox();
+            this.grpStd = new GroupBox();
             this.lblStdDatabaseLabel = new Label();
             this.cboStdDatabase = new ComboBox();
             this.lblStdStatus = new Label();
             this.btnRetryStd = new Button();
-            this.groupBox2 = new GroupBox();
+            this.grpCustomer = new GroupBox();
             this.btnBackupCustomer = new Button();
             this.lblCustomerServerLabel = new Label();
             this.txtCustomerServer = new TextBox();
@@ -1342,8 +1342,8 @@ SELECT @dir;";
             ((ISupportInitialize)this.dgvDifferences).BeginInit();
             this.tabScript.SuspendLayout();
             this.tabSummary.SuspendLayout();
-            this.groupBox1.SuspendLayout();
-            this.groupBox2.SuspendLayout();
+            this.grpStd.SuspendLayout();
+            this.grpCustomer.SuspendLayout();
             this.SuspendLayout();
             // 
             // tabControl
@@ -1387,7 +1387,7 @@ SELECT @dir;";
             this.btnCopyDiff.TabIndex = 11;
             this.btnCopyDiff.Text = "Copy Diff";
             this.btnCopyDiff.UseVisualStyleBackColor = true;
-            this.btnCopyDiff.Click += new EventHandler(this.btnCopyDiff_Click_1);
+            this.btnCopyDiff.Click += new EventHandler(this.btnCopyDiff_Click);
             // 
             // pnlFilter
             // 
@@ -1625,20 +1625,20 @@ SELECT @dir;";
             this.txtSummary.TabIndex = 0;
             this.txtSummary.WordWrap = false;
             // 
-            // groupBox1
+            // grpStd
             // 
-            this.groupBox1.Controls.Add(this.lblStdDatabaseLabel);
-            this.groupBox1.Controls.Add(this.cboStdDatabase);
-            this.groupBox1.Controls.Add(this.lblStdStatus);
-            this.groupBox1.Controls.Add(this.btnRetryStd);
-            this.groupBox1.Location = new Point(24, 23);
-            this.groupBox1.Margin = new Padding(6);
-            this.groupBox1.Name = "groupBox1";
-            this.groupBox1.Padding = new Padding(6);
-            this.groupBox1.Size = new Size(1024, 106);
-            this.groupBox1.TabIndex = 0;
-            this.groupBox1.TabStop = false;
-            this.groupBox1.Text = "STD Database (ผู้พัฒนาตัวอย่าง)";
+            this.grpStd.Controls.Add(this.lblStdDatabaseLabel);
+            this.grpStd.Controls.Add(this.cboStdDatabase);
+            this.grpStd.Controls.Add(this.lblStdStatus);
+            this.grpStd.Controls.Add(this.btnRetryStd);
+            this.grpStd.Location = new Point(24, 23);
+            this.grpStd.Margin = new Padding(6);
+            this.grpStd.Name = "grpStd";
+            this.grpStd.Padding = new Padding(6);
+            this.grpStd.Size = new Size(1024, 106);
+            this.grpStd.TabIndex = 0;
+            this.grpStd.TabStop = false;
+            this.grpStd.Text = "STD Database (ผู้พัฒนาตัวอย่าง)";
             // 
             // lblStdDatabaseLabel
             // 
@@ -1683,31 +1683,31 @@ SELECT @dir;";
             this.btnRetryStd.Visible = false;
             this.btnRetryStd.Click += new EventHandler(this.btnRetryStd_Click);
             // 
-            // groupBox2
+            // grpCustomer
             // 
-            this.groupBox2.Controls.Add(this.btnBackupCustomer);
-            this.groupBox2.Controls.Add(this.lblCustomerServerLabel);
-            this.groupBox2.Controls.Add(this.txtCustomerServer);
-            this.groupBox2.Controls.Add(this.btnBrowseBackupFolder);
-            this.groupBox2.Controls.Add(this.btnBrowseServer);
-            this.groupBox2.Controls.Add(this.lblCustomerUserLabel);
-            this.groupBox2.Controls.Add(this.txtBackupFolder);
-            this.groupBox2.Controls.Add(this.lblBackupPathLabel);
-            this.groupBox2.Controls.Add(this.txtCustomerUser);
-            this.groupBox2.Controls.Add(this.lblCustomerPasswordLabel);
-            this.groupBox2.Controls.Add(this.txtCustomerPassword);
-            this.groupBox2.Controls.Add(this.lblCustomerDbLabel);
-            this.groupBox2.Controls.Add(this.cboCustomerDatabase);
-            this.groupBox2.Controls.Add(this.btnConnectCustomer);
-            this.groupBox2.Controls.Add(this.lblCustomerStatus);
-            this.groupBox2.Location = new Point(1060, 23);
-            this.groupBox2.Margin = new Padding(6);
-            this.groupBox2.Name = "groupBox2";
-            this.groupBox2.Padding = new Padding(6);
-            this.groupBox2.Size = new Size(1284, 221);
-            this.groupBox2.TabIndex = 1;
-            this.groupBox2.TabStop = false;
-            this.groupBox2.Text = "Customer Database";
+            this.grpCustomer.Controls.Add(this.btnBackupCustomer);
+            this.grpCustomer.Controls.Add(this.lblCustomerServerLabel);
+            this.grpCustomer.Controls.Add(this.txtCustomerServer);
+            this.grpCustomer.Controls.Add(this.btnBrowseBackupFolder);
+            this.grpCustomer.Controls.Add(this.btnBrowseServer);
+            this.grpCustomer.Controls.Add(this.lblCustomerUserLabel);
+            this.grpCustomer.Controls.Add(this.txtBackupFolder);
+            this.grpCustomer.Controls.Add(this.lblBackupPathLabel);
+            this.grpCustomer.Controls.Add(this.txtCustomerUser);
+            this.grpCustomer.Controls.Add(this.lblCustomerPasswordLabel);
+            this.grpCustomer.Controls.Add(this.txtCustomerPassword);
+            this.grpCustomer.Controls.Add(this.lblCustomerDbLabel);
+            this.grpCustomer.Controls.Add(this.cboCustomerDatabase);
+            this.grpCustomer.Controls.Add(this.btnConnectCustomer);
+            this.grpCustomer.Controls.Add(this.lblCustomerStatus);
+            this.grpCustomer.Location = new Point(1060, 23);
+            this.grpCustomer.Margin = new Padding(6);
+            this.grpCustomer.Name = "grpCustomer";
+            this.grpCustomer.Padding = new Padding(6);
+            this.grpCustomer.Size = new Size(1284, 221);
+            this.grpCustomer.TabIndex = 1;
+            this.grpCustomer.TabStop = false;
+            this.grpCustomer.Text = "Customer Database";
             // 
             // btnBackupCustomer
             // 
@@ -1951,8 +1951,8 @@ SELECT @dir;";
             this.Controls.Add(this.tabControl);
             this.Controls.Add(this.btnClear);
             this.Controls.Add(this.btnCompare);
-            this.Controls.Add(this.groupBox1);
-            this.Controls.Add(this.groupBox2);
+            this.Controls.Add(this.grpStd);
+            this.Controls.Add(this.grpCustomer);
             this.Icon = (Icon)resources.GetObject("$this.Icon");
             this.Margin = new Padding(6);
             this.MinimumSize = new Size(1524, 888);
@@ -1969,10 +1969,10 @@ SELECT @dir;";
             this.tabScript.PerformLayout();
             this.tabSummary.ResumeLayout(false);
             this.tabSummary.PerformLayout();
-            this.groupBox1.ResumeLayout(false);
-            this.groupBox1.PerformLayout();
-            this.groupBox2.ResumeLayout(false);
-            this.groupBox2.PerformLayout();
+            this.grpStd.ResumeLayout(false);
+            this.grpStd.PerformLayout();
+            this.grpCustomer.ResumeLayout(false);
+            this.grpCustomer.PerformLayout();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -1993,12 +1993,12 @@ SELECT @dir;";
         private Label lblFilterCount;
         private TabPage tabScript;
         private TabPage tabSummary;
-        private GroupBox groupBox1;
+        private GroupBox grpStd;
         private Label lblStdDatabaseLabel;
         private ComboBox cboStdDatabase;
         private Label lblStdStatus;
         private Button btnRetryStd;
-        private GroupBox groupBox2;
+        private GroupBox grpCustomer;
         private Label lblCustomerServerLabel;
         private TextBox txtCustomerServer;
         private Button btnBrowseServer;
