@@ -427,7 +427,7 @@ namespace DatabaseStructureCompare.Forms
             // is reported and the form stays open.
             try
             {
-                System.Windows.Forms.Clipboard.SetText(sb.ToString());
+                Clipboard.SetText(sb.ToString());
                 MessageBox.Show("คัดลอก log เรียบร้อย", "คัดลอกแล้ว",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

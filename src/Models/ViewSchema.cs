@@ -32,9 +32,7 @@ namespace DatabaseStructureCompare.Models
             string defA = NormaliseDefAdvanced(this.Definition);
             string defB = NormaliseDefAdvanced(other.Definition);
 
-            bool same = defA == defB;
-
-            return same;
+            return defA == defB;
         }
 
         private static string NormaliseDefAdvanced(string def)

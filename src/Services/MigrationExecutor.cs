@@ -307,7 +307,7 @@ namespace DatabaseStructureCompare.Services
                                 {
                                     // Rollback errors are swallowed so the result is still
                                     // returned; RolledBack then stays false.
-                                    tx?.Rollback();
+                                    tx.Rollback();
                                     result.RolledBack = true;
                                     onProgress?.Invoke("Transaction rolled back");
                                 }

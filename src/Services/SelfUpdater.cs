@@ -308,12 +308,11 @@ namespace DatabaseStructureCompare.Services
                 Padding = new Padding(24, 20, 24, 20);
                 try { Icon = Icon.ExtractAssociatedIcon(exePath); } catch { }
 
-                Label label = new Label();
-                label.AutoSize = true;
-                label.Text = "กำลังอัปเดตโปรแกรมอัตโนมัติ\r\n" +
-                             "จากเวอร์ชัน " + currentVersion + " เป็น " + release.Version + "\r\n\r\n" +
-                             "กรุณารอสักครู่ โปรแกรมจะเปิดขึ้นมาใหม่เอง";
-                _label = label;
+                _label = new Label();
+                _label.AutoSize = true;
+                _label.Text = "กำลังอัปเดตโปรแกรมอัตโนมัติ\r\n" +
+                              "จากเวอร์ชัน " + currentVersion + " เป็น " + release.Version + "\r\n\r\n" +
+                              "กรุณารอสักครู่ โปรแกรมจะเปิดขึ้นมาใหม่เอง";
                 Controls.Add(_label);
 
                 // The work starts after Shown, so the label is painted before the download begins.

@@ -478,9 +478,9 @@ namespace DatabaseStructureCompare.Services
             };
             // The match can occur anywhere in the text, not only at the start. It also accepts
             // CREATE OR ALTER, for example "create or alter proc dbo.X".
-            return System.Text.RegularExpressions.Regex.IsMatch(def,
+            return Regex.IsMatch(def,
                 $@"\b(CREATE|ALTER)\s+(OR\s+ALTER\s+)?{typePattern}\b",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
         }
 
         /// SQL expression that evaluates to TRUE when the object EXISTS in the target DB.
@@ -510,11 +510,11 @@ namespace DatabaseStructureCompare.Services
             // Without Multiline, ^ anchors at the start of the whole string, so only a leading
             // ALTER is rewritten. For example, "  ALTER PROC [dbo].[X] ..." becomes "CREATE PROC
             // [dbo].[X] ...". A definition starting with CREATE OR ALTER is left as it is.
-            return System.Text.RegularExpressions.Regex.Replace(
+            return Regex.Replace(
                 def,
                 @"^\s*ALTER\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
                 @"CREATE $1",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
         }
 
         // Replaces common Unicode look-alike characters that may appear in object
