@@ -66,8 +66,7 @@ namespace DatabaseStructureCompare.Models
         }
 
         /// <summary>
-        /// Simpler normaliser that does whitespace and case only; it is not called in the shown
-        /// code.
+        /// Simpler normaliser that does whitespace and case only; nothing calls it.
         /// </summary>
         private static string NormaliseDef(string def)
         {

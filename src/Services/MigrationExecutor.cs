@@ -88,7 +88,7 @@ namespace DatabaseStructureCompare.Services
 
         /// <summary>
         /// Detect whether a batch is one of our SKIPPED comment-outs (high-risk or requires
-        /// manual review). Looks for the SKIPPED markers emitted by ExecutionScriptGenerator.
+        /// manual review). Looks for the SKIPPED markers emitted by SqlScriptGenerator.
         /// Returns true if the batch should be counted as skipped, not executed.
         /// </summary>
         private static bool IsSkippedBatch(string batch)
